@@ -283,7 +283,7 @@ public interface ISyncApi
         throw ApiException.Server(501);
     }
 
-    Task<PrefsRecord?> GetPrefsAsync(GroupCredentials c, CancellationToken ct = default)
+    Task<PrefsRecord> GetPrefsAsync(GroupCredentials c, CancellationToken ct = default)
     {
         throw new ApiException(ApiErrorKind.NotFound, 404);
     }
@@ -319,7 +319,7 @@ internal static class SyncStateText
     /// Reverses Raw for the four non-synced names. Every other string, "synced" or unknown text
     /// alike, parses as Synced; for example, Parse("x") gives Synced.
     /// </summary>
-    public static SyncState Parse(string raw)
+    public static SyncState Parse(string? raw)
     {
         return raw switch
         {

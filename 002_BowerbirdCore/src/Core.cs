@@ -23,7 +23,7 @@ using Microsoft.Data.Sqlite;
 
 namespace Bowerbird.Core;
 
-public sealed record GroupSettings(KeepHistory? Retention, GroupUsage Usage, int? PrefsRev = null, GroupPlan Plan = GroupPlan.Free, GroupLimits? Limits = null)
+public sealed record GroupSettings(KeepHistory? Retention, GroupUsage? Usage, int? PrefsRev = null, GroupPlan Plan = GroupPlan.Free, GroupLimits? Limits = null)
 {
     /// <summary>
     /// Throws JsonException when the input is not an object or has no retention string; the other

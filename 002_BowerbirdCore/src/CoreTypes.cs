@@ -57,7 +57,7 @@ public sealed record DeviceInfo(string Name, string Platform, string? App)
 }
 
 /// <summary>One device as the sync sheet lists it.</summary>
-public sealed record DeviceEntry(string Id, string Name, string Platform, string AppVersion, DateTimeOffset LastSeen, bool IsThisDevice,
+public sealed record DeviceEntry(string Id, string Name, string Platform, string? AppVersion, DateTimeOffset LastSeen, bool IsThisDevice,
 	long? SeenSeq = null);
 
 /// <summary>The devices to list, plus a count of others that can't be shown by name — the sheet says only that there are some.</summary>

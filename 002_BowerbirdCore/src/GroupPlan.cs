@@ -205,7 +205,7 @@ public static class ProAccessRules
     {
         (_, { Plan: not GroupPlan.Free }) => ProAccess.Unlocked,
         (_, { Plan: GroupPlan.Free }) => ProAccess.Locked,
-        (SyncStatusKind.Ready, null) => ProAccess.Locked,
+        (SyncStatusKind.Synced, null) => ProAccess.Locked,
         _ => ProAccess.Unknown,
     };
 }

@@ -3,4 +3,4 @@
  */
 namespace Bowerbird.Core;
 
-public sealed record ImageInfo(ImageFormat Format, int Width, int Height, int Bytes, string Thumb, string? Ocr = null);
+public sealed record ImageInfo(ImageFormat Format, int Width, int Height, int Bytes, string? Thumb, string? Ocr = null);

@@ -4,7 +4,7 @@
  */
 namespace Bowerbird.Core;
 
-public sealed record ItemFileInfo(string Name, string Mime, long Bytes, int ChunkSize, int Chunks, string Thumb)
+public sealed record ItemFileInfo(string Name, string Mime, long Bytes, int ChunkSize, int Chunks, string? Thumb)
 {
     /// <summary>
     /// False for an empty name, a non-positive ChunkSize, or Bytes outside 0 to 2^31 inclusive;

@@ -84,7 +84,7 @@ public sealed record ItemMeta
         string? appId,
         long copiedAt,
         AppBadge? badge = null,
-        IReadOnlyDictionary<string, AppBadge>? others = null) => new()
+        IReadOnlyDictionary<string, AppBadge>? others = null) => new ItemMeta
         {
             Kind = ItemKind.Text,
             Hash = hash,
@@ -107,7 +107,7 @@ public sealed record ItemMeta
         string? appId,
         long copiedAt,
         AppBadge? badge = null,
-        IReadOnlyDictionary<string, AppBadge>? others = null) => new()
+        IReadOnlyDictionary<string, AppBadge>? others = null) => new ItemMeta
         {
             Kind = ItemKind.Image,
             Hash = hash,
@@ -128,7 +128,7 @@ public sealed record ItemMeta
         string? app,
         string? appId,
         long copiedAt,
-        AppBadge? badge = null) => new()
+        AppBadge? badge = null) => new ItemMeta
         {
             Kind = ItemKind.File,
             Hash = hash,

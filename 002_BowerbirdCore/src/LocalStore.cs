@@ -605,8 +605,7 @@ public sealed class LocalStore : IDisposable
         long now = nowMs ?? DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
         // Uses the default query with a limit of 200, so only the newest 200 visible items are
         // checked on each call.
-        var window = new ItemQuery();
-        window.Limit = 200;
+        var window = new ItemQuery { Limit = 200 };
         int removed = 0;
         foreach (ClipItem item in Items(window))
         {
@@ -2212,10 +2211,10 @@ public sealed class LocalStore : IDisposable
                     // Content addressing makes the hash an integrity check:
                     // a record carrying a different hash is not an edit.
                     string? local = existingRow.Str("hash");
-                    if (record.Hash != local)
+                    if (meta.Hash != local)
                     {
                         skipped++;
-                        CoreLog.Info($"record {record.Id}: hash {record.Hash} ignored, local is {local}");
+                        CoreLog.Info($"record {record.Id}: hash {meta.Hash} ignored, local is {local}");
                         continue;
                     }
                     // The server's pin applies only when no local pin change is waiting. COALESCE
@@ -2258,7 +2257,7 @@ public sealed class LocalStore : IDisposable
                 db, record.Id, stripped with { Hash = hash },
                 sealed_.StoredJson,
                 thumbnail, null, record.HasBlob, record.BlobSize,
-                record.Pinned, record.SortAt, record.Seq, SyncState.Synced, 0, isRemote: false,
+                record.Pinned, record.SortAt, record.Seq, SyncState.Synced, 0, isRemote: true,
                 searchKey: sealed_.SearchKey, metaIsStripped: true);
             inserted += 1;
         }

@@ -2,7 +2,7 @@
  * Immutable records that describe clipboard items, the list queries over them, and the outcome of
  * recording a copy. ClipItem stores raw millisecond timestamps and a sync state. From these it
  * derives date values and the flags for deletion, pending status, and whether an image or file
- * still needs downloading. ItemQuery pairs an ItemFilter bit set with search and size limits, and
+ * still needs downloading. ItemQuery pairs an ItemFilter tab with search and size limits, and
  * CaptureResult reports whether the recorded item was newly inserted.
  */
 namespace Bowerbird.Core;
@@ -33,7 +33,7 @@ public sealed record ClipItem
     public bool IsTextTruncated { get; init; }
     public string Device { get; init; } = "";     // device name, "" when absent
     public string Platform { get; init; } = "";
-    public string App { get; init; } = "";
+    public string? App { get; init; }
     public string? AppId { get; init; }           // source app identifier (bundle ID, exe path, etc.)
     public long CopiedAtMs { get; init; }                 // when the user copied it
     public string Hash { get; init; } = "";
@@ -66,29 +66,24 @@ public sealed record ClipItem
     /// </summary>
     public bool NeedsImageDownload => Kind == ItemKind.Image && ImageFilePath is null && HasBlob && !IsDeleted;
     /// <summary>
-    /// Only Synced and PendingPatch items qualify, so a PendingInsert or PendingDelete item is
+    /// Only Synced and PendingPatch items qualify, so a PendingCreate or PendingDelete item is
     /// never reported as needing a file download.
     /// </summary>
     public bool NeedsFileDownload => Kind == ItemKind.File && FilePath is null && SyncState is SyncState.Synced or SyncState.PendingPatch;
 
     /// <summary>True when this item sits in the sync queue (not yet acknowledged by the server).</summary>
     public bool IsPending => SyncState
-        is SyncState.PendingInsert or SyncState.PendingPatch or SyncState.PendingDelete;
+        is SyncState.PendingCreate or SyncState.PendingPatch or SyncState.PendingDelete;
 }
 
-/// <summary>Filter-chip selection. Multi-select: the active set OR-s together.</summary>
-[Flags]
+/// <summary>Filter-tab selection. Single-select: one tab at a time; Recent lists like All.</summary>
 public enum ItemFilter
 {
-    /// <summary>
-    /// Each kind owns one bit, so chips combine with |. For example, Text | Image is 3, All is 7,
-    /// and None (0) selects no kind.
-    /// </summary>
-    None = 0,
-    Text = 1 << 0,
-    Image = 1 << 1,
-    File = 1 << 2,
-    All = Text | Image | File,
+    All,
+    Pinned,
+    Images,
+    Files,
+    Recent,
 }
 
 /// <summary>A typed read: filter chip + search + size. Immutable, so passing it freely is safe.</summary>

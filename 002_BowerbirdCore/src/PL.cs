@@ -21,7 +21,7 @@ public sealed record ServerRecord(
     bool Deleted,
     bool HasBlob,
     long? BlobSize,
-    string Meta,
+    string? Meta,
     int Chunks = 0)
 {
     /// <summary>Read a record's JSON object.</summary>
@@ -88,7 +88,7 @@ public sealed record ChangesPage(
             Json.String(o, "resetReason") switch
             {
                 null => null,
-                "ahead" => ResetReason.Ahead,
+                "ahead" => global::Bowerbird.Core.ResetReason.Ahead,
                 _ => default(ResetReason),
             });
     }
@@ -101,7 +101,7 @@ public sealed record ClearResult(int Cleared, long Seq, IReadOnlyList<string>? I
 
 /// <summary>The opaque settings record.</summary>
 /// <param name="Rev">The version being replaced (a conflict check, not a high-water mark).</param>
-public sealed record PrefsRecord(string Prefs, int Rev);
+public sealed record PrefsRecord(string? Prefs, int Rev);
 
 /// <summary>A live push from the server.</summary>
 /// <param name="Retention">On <c>hello</c>: the server's current retention, days or <c>"keep"</c>.</param>

@@ -35,7 +35,7 @@ public sealed class Sealer
 
     public override string ToString() => "Sealer(•••)";
 
-    public byte[] Seal(ReadOnlySpan<byte> plaintext, string itemId, byte[]? nonce = null)
+    public byte[] Seal(ReadOnlySpan<byte> plaintext, string associatedData, byte[]? nonce = null)
     {
         if (nonce is not null && nonce.Length != NonceSize)
         {
@@ -61,7 +61,7 @@ public sealed class Sealer
             plaintext,
             combined.AsSpan(NonceSize, plaintext.Length),
             combined.AsSpan(NonceSize + plaintext.Length, TagSize),
-            Encoding.UTF8.GetBytes(itemId)
+            Encoding.UTF8.GetBytes(associatedData)
         );
         return combined;
     }

@@ -98,12 +98,12 @@ public sealed partial class SyncEngine : IDisposable
     /// Never throws on an unreadable code. It logs and leaves _code null, so the engine starts
     /// NotConfigured.
     /// </summary>
-    public SyncEngine(LocalStore store, ISyncApi api, ISyncCodeStorage codeStorage, SyncEngineOptions? options = null)
+    public SyncEngine(LocalStore store, ISyncApi api, ISyncCodeStorage codeStorage, SyncEngineOptions options)
     {
         Store = store;
         _api = api;
         _codeStorage = codeStorage;
-        Options = options ?? new SyncEngineOptions();
+        Options = options;
         try
         {
             _code = codeStorage.LoadCode();
@@ -240,7 +240,7 @@ public sealed partial class SyncEngine : IDisposable
             {
                 try
                 {
-                    Store.Expire(keepHistory: KeepHistory);
+                    Store.Expire(keep: KeepHistory);
                     // Items with a transfer in progress are excluded from eviction, so their
                     // cached bytes stay while they are read or written.
                     Store.EvictFileCache(Options.FileCacheLimitBytes, ActiveTransferIds());
@@ -347,9 +347,9 @@ public sealed partial class SyncEngine : IDisposable
                         continue;
                     }
 
-                    // Both Connected and Settings events can change the group's settings;
+                    // Both Hello and Settings events can change the group's settings;
                     // OnSettingsEvent decides whether a fetch is needed.
-                    if (ev.Type is ServerEventType.Connected or ServerEventType.Settings) OnSettingsEvent(ev, credentials);
+                    if (ev.Type is ServerEventType.Hello or ServerEventType.Settings) OnSettingsEvent(ev, credentials);
 
                     // The next sync reconciles the new items — unless the store has already passed the event's sequence.
                     if (ev.Type != ServerEventType.Settings && ev.Seq > Store.LastSeq) WakeUp();
@@ -454,10 +454,10 @@ public sealed partial class SyncEngine : IDisposable
     }
 
     /// <summary>A group item delivered to this device, with the device that sent it.</summary>
-    public event Action<ClipItem, string>? Delivered;
+    public event Action<ClipItem, string?>? Delivered;
 
     // A delivery from another device: fetch the item if it isn't stored yet, then report it.
-    async Task ReceivedDeliveryAsync(string id, string from)
+    async Task ReceivedDeliveryAsync(string id, string? from)
     {
         try
         {
@@ -695,7 +695,7 @@ public sealed partial class SyncEngine : IDisposable
             throw new FileTooLargeException(info.Length, 2_147_483_648L);
 
         // The list row exists before any bytes are copied. Every failure below abandons it.
-        var item = Store.BeginFileImport(info.Name, info.Length, app: app, appId: appId, expiresAt: null, badge: badge);
+        var item = Store.BeginFileImport(info.Name, info.Length, app: app, appId: appId, badge: badge);
         // Linked to the caller's token, so both the caller and CancelTransfer can stop the copy.
         var cts = CancellationTokenSource.CreateLinkedTokenSource(ct);
         try
@@ -1573,7 +1573,7 @@ public sealed partial class SyncEngine : IDisposable
     // retention is already known here.
     void OnSettingsEvent(ServerEvent ev, GroupCredentials credentials)
     {
-        if (ev.Type == ServerEventType.Connected)
+        if (ev.Type == ServerEventType.Hello)
         {
             // A fresh connection marks settings stale once the preferences revision is known. A
             // missing, unparsable or already-known retention then returns without waking the loop.
@@ -1581,7 +1581,7 @@ public sealed partial class SyncEngine : IDisposable
             if (ev.Retention is not { } incoming || KeepHistoryValues.Parse(incoming) is not { } arrived) return;
             if (arrived == Store.KnownKeepHistory(credentials.GroupId)) return;
         }
-        // Settings events, and Connected events announcing a new retention, always mark settings
+        // Settings events, and Hello events announcing a new retention, always mark settings
         // stale and wake the loop.
         _settingsStale = true;
         WakeUp();
@@ -1671,7 +1671,7 @@ public sealed partial class SyncEngine : IDisposable
             try
             {
                 // Expiry runs only on an actual change; the event below is raised either way.
-                var expired = Store.Expire(keepHistory: after);
+                var expired = Store.Expire(keep: after);
                 CoreLog.Info($"keep history {KeepHistoryValues.Wire(before)} → {KeepHistoryValues.Wire(after)}: {expired} expired here");
             }
             catch (Exception e) { CoreLog.Error($"expire failed: {e.Message}"); }
@@ -1923,7 +1923,7 @@ public sealed partial class SyncEngine : IDisposable
         }
         // Returns the count from finishing ahead recovery, or 0 when none was pending.
         if (!Store.IsAheadRecoveryPending) return 0;
-        return Store.FinishAheadRecovery(keepHistory: KeepHistoryFor(credentials.GroupId));
+        return Store.FinishAheadRecovery(keep: KeepHistoryFor(credentials.GroupId));
     }
 
     // Clears the local history; the next sync sends the clear to the server.
