@@ -27,7 +27,7 @@ public enum ImageFormat { Png, Jpeg }
 public enum FeedRefusal { Unsigned, UnknownKey, BadSignature, WrongChannel, FeedMismatch, BadSignatureFile, BadManifest, BadFeed }
 
 /// <summary>The kind of a <see cref="SyncStatus"/>.</summary>
-public enum SyncStatusKind { NotConfigured, Idle, Syncing, Synced, Offline, CodeRejected, DeviceRemoved, Error }
+public enum SyncStatusKind { NotConfigured, Idle, Syncing, Synced, Offline, CodeRejected, DeviceRemoved, Error, WaitingToUpload }
 
 /// <summary>The failures of <see cref="SyncEngineException"/>.</summary>
 public enum SyncEngineError { NotConfigured, NotAnImage, ImageUnavailable, IntegrityCheckFailed, NotAFile, FileUnavailable, ImagesNotDownloaded }

@@ -49,7 +49,7 @@ internal sealed partial class SearchWindow : InkPanelWindow
         UpdateButtons();
     }
 
-    protected override (PixelRect Bounds, double Scale) Place()
+    protected override (PixelRect Rect, double Scale) Place()
     {
         var monitor = Screens.CursorMonitor();
         // A 760 by 460 panel centred on the monitor under the cursor, along with that monitor's

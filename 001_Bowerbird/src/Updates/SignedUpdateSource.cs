@@ -8,6 +8,7 @@
 using System.Net;
 using System.Text;
 using Bowerbird.Core;
+using Velopack;
 using Velopack.Logging;
 using Velopack.Sources;
 

@@ -13,16 +13,6 @@ using Bowerbird.Logic;
 
 namespace Bowerbird.Win32;
 
-/// <summary>
-/// What one read of the clipboard found. Text and image bytes are only
-/// present for a Decision that needs them.
-/// </summary>
-internal sealed record ClipboardContents(
-    ClipboardVerdict Verdict,
-    string? Text,
-    byte[]? ImageBytes,
-    bool ImageIsDib);
-
 internal static class ClipboardAccess
 {
     private const uint CF_BITMAP = 2;
