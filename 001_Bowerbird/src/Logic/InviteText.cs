@@ -29,7 +29,7 @@ public static class InviteText
     /// <summary>True when the error means the invite prompt is wanted: no invite,
     /// a wrong one, or too many wrong tries after one was sent.</summary>
     public static bool AsksForInvite(Exception error, bool inviteSent) =>
-        error is ApiException { Kind: ApiErrorKind.InvitesMissing or ApiErrorKind.InviteInvalid }
+        error is ApiException { Kind: ApiErrorKind.InviteRequired or ApiErrorKind.InviteInvalid }
         || (inviteSent && error is ApiException { Kind: ApiErrorKind.RateLimited });
 
     /// <summary>
@@ -39,7 +39,7 @@ public static class InviteText
     /// text.
     /// </summary>
     public static string? ErrorFor(Exception error) =>
-        error is ApiException { Kind: ApiErrorKind.InvitesMissing }
+        error is ApiException { Kind: ApiErrorKind.InviteRequired }
             ? null // this very prompt is the fix; a banner over it would say nothing
             : error is ApiException { Kind: ApiErrorKind.InviteInvalid }
                 ? Invalid

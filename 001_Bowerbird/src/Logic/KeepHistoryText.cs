@@ -22,13 +22,13 @@ public static class KeepHistoryText
         FileText.Size(usage.Quota > 0 ? usage.Quota : 21474836480));
 
     /// <summary>A note under the heading, or null when there is nothing to say.</summary>
-    public static string? Note(bool syncing, bool pending, SyncStatusKind status)
+    public static string? Note(bool synced, bool pending, SyncStatusKind status)
     {
-        // Checked in order: sync off always wins, the pending note only appears while the server
-        // is unreachable or the device is offline, and otherwise null tells callers to show
+        // Checked in order: sync off always wins, the pending note only appears while sync reports
+        // an error or the device is offline, and otherwise null tells callers to show
         // nothing.
-        if (!syncing) return L10n.S("Sync is off: this PC keeps up to 180 days. Start or join a history to choose.");
-        if (pending && status is SyncStatusKind.ServerUnreachable or SyncStatusKind.Offline)
+        if (!synced) return L10n.S("Sync is off: this PC keeps up to 180 days. Start or join a history to choose.");
+        if (pending && status is SyncStatusKind.Error or SyncStatusKind.Offline)
             return L10n.S("Saved on this PC. Your other devices get it when Bowerbird is back online.");
         return null;
     }

@@ -5,7 +5,7 @@
 namespace Bowerbird.Logic;
 
 /// <summary>A running copy's profile: its name, data folder and server.</summary>
-public sealed record Profile(string? Name, string Directory, Uri ServerUrl)
+public sealed record Profile(string? Name, string Directory, Uri? ServerUrl)
 {
     public bool IsTest => Name is not null;
 

@@ -165,7 +165,7 @@ internal sealed class AppUpdater : IDisposable
                 Progress = 0,
                 ReadyVersion = ready?.Version.ToString(),
                 LastCheck = DateTimeOffset.UtcNow,
-                LastOutcome = ready != null ? Logic.UpdateOutcome.ReadyToRestart : Logic.UpdateOutcome.UpToDate,
+                LastOutcome = ready != null ? Logic.UpdateOutcome.Found : Logic.UpdateOutcome.UpToDate,
                 LastError = null,
             });
         }
