@@ -168,7 +168,7 @@ internal static class ClipboardAccess
     }
 
     /// <summary>Returns the new clipboard sequence number, or 0 on failure.</summary>
-    public static uint WriteText(nint hwnd, string text, bool secret = false)
+    public static uint WriteText(nint hwnd, string text, bool concealed = false)
     {
         var bytes = Encoding.Unicode.GetBytes(text + "\0");
         return Write(hwnd, writer =>
@@ -176,7 +176,7 @@ internal static class ClipboardAccess
             writer(CF_UNICODETEXT, bytes);
             // The three opt-out formats, each with a DWORD of 0, ask monitors, clipboard history
             // and cloud clipboard to leave the text out.
-            if (secret)
+            if (concealed)
             {
                 writer(Format(ExcludeFromMonitoring), BitConverter.GetBytes((uint)0));
                 writer(Format(CanIncludeInClipboardHistory), BitConverter.GetBytes((uint)0));

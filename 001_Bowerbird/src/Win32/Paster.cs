@@ -62,7 +62,7 @@ internal static class Paster
             var inputs = new List<Native.INPUT>();
             switch (step.Kind)
             {
-                case TypeOut.StepKind.Line:
+                case TypeOut.StepKind.Return:
                     inputs.Add(Key(VK_RETURN, keyUp: false));
                     inputs.Add(Key(VK_RETURN, keyUp: true));
                     break;
