@@ -195,7 +195,7 @@ internal sealed class AppController : IStripActions, IDisposable
         _updater.Start();
 
         // The very first explicit launch opens the welcome; a start at login doesn't.
-        if (!_app.IsOnboarded && _app.Status.Kind == SyncStatusKind.NoSavedLogin && !_launch.AtLogin)
+        if (!_app.IsOnboarded && _app.Status.Kind == SyncStatusKind.NotConfigured && !_launch.AtLogin)
             ShowOnboarding(false);
         else if (VelopackStartup.FirstRun)
             OpenSettings();
@@ -490,7 +490,7 @@ internal sealed class AppController : IStripActions, IDisposable
         menu.Items.Add(statusItem);
 
         // The way back in after the sync login was lost: a code can be typed here.
-        if (_app.Status.Kind == SyncStatusKind.Unauthorized)
+        if (_app.Status.Kind == SyncStatusKind.CodeRejected)
             menu.Items.Add(Item(L10n.S("Enter new sync code…"), "\uE8D7", () => PresentJoin("", false)));
 
         // Only once a downloaded update is ready: until then there is nothing to restart into.
@@ -840,7 +840,7 @@ internal sealed class AppController : IStripActions, IDisposable
     /// the write succeeded, and errors are only logged. A sender id missing from DeliveryDevices
     /// gets the generic wording.
     /// </summary>
-    private async void Receive(ClipItem item, string from)
+    private async void Receive(ClipItem item, string? from)
     {
         try
         {
@@ -1088,8 +1088,8 @@ internal sealed class AppController : IStripActions, IDisposable
         // passed alongside. A refusal toast and sending the accepted paths can both happen for one
         // drop.
         var plan = DropPlan.For(items, 2_147_483_648L, _app.Engine.Limits);
-        if (plan.Refusal is { } text)
-            _toast.Show(text, "\uE7BA", TimeSpan.FromSeconds(4), AboveStrip());
+        if (plan.Refusal is { } refusal)
+            _toast.Show(refusal, "\uE7BA", TimeSpan.FromSeconds(4), AboveStrip());
 
         // The dragging app is the foreground window at the time of the drop; resolved once per drop.
         var source = SourceApp.Foreground((uint)Environment.ProcessId);

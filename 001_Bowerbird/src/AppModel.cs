@@ -148,7 +148,7 @@ internal sealed class AppModel : INotifyPropertyChanged, IDisposable
         {
             Status = status;
             SyncCode = Engine.SyncCode;
-            if (status.Kind == SyncStatusKind.Connected)
+            if (status.Kind == SyncStatusKind.Synced)
             {
                 // RefreshDelivery is async void, so this handler returns at once while the refresh
                 // continues on its own.
@@ -343,14 +343,14 @@ internal sealed class AppModel : INotifyPropertyChanged, IDisposable
     public ProAccess ProAccess => ProAccessRules.Of(Status.Kind, Limits);
 
     /// <summary>
-    /// HasPro is true only when access is Active.
+    /// HasPro is true only when access is Unlocked.
     /// </summary>
-    public bool HasPro => ProAccess == ProAccess.Active;
+    public bool HasPro => ProAccess == ProAccess.Unlocked;
 
     /// <summary>
     /// ProAccess and HasPro are computed rather than stored, so the HasPro change is raised by
     /// hand, and only when access differs from the last value seen. For example, when access turns
-    /// Lapsed with SideShelf, a non-Paper look and the gold icon in use, the look becomes Paper,
+    /// Locked with SideShelf, a non-Paper look and the gold icon in use, the look becomes Paper,
     /// the layout becomes TrayAndSearch and the icon goes back to plain, and each change is saved
     /// to the store.
     /// </summary>
@@ -363,7 +363,7 @@ internal sealed class AppModel : INotifyPropertyChanged, IDisposable
         }
 
         // Only a lapsed plan falls back to the default look, layout and icon.
-        if (ProAccess != ProAccess.Lapsed)
+        if (ProAccess != ProAccess.Locked)
         {
             return;
         }

@@ -48,7 +48,7 @@ internal sealed class JoinForm : StackPanel
 
         _code = new TextBox { Text = prefill, Tag = "XXXX-XXXX-XXXX-XXXX-XXXX-XXXX", FontSize = 16, MinHeight = 40, Padding = new(12, 7, 12, 8) };
         _code.SetResourceReference(TextBox.FontFamilyProperty, "Font.Mono");
-        AutomationPropertiesHelper.SetName(_code, L10n.S("Sync code"));
+        System.Windows.Automation.AutomationProperties.SetName(_code, L10n.S("Sync code"));
         _code.KeyDown += (_, e) => { if (e.Key == System.Windows.Input.Key.Enter) Submit(); };
         // The Join button stays disabled for blank or whitespace-only text and while a join is
         // running. Prefill is assigned before this handler is attached, so the handler first runs

@@ -68,7 +68,7 @@ internal sealed partial class OnboardingWindow : FluentWindow
     {
         // A new form replaces the hosted one on every call, so each visit starts from the given
         // prefill; a successful join ends onboarding through Finish.
-        var form = new JoinForm(prefill, autoSubmit, code => _app.JoinAsync(code), toolbar: false);
+        var form = new JoinForm(prefill, autoSubmit, code => _app.JoinAsync(code), showCancel: false);
         form.Joined += Finish;
         JoinHost.Content = form;
 

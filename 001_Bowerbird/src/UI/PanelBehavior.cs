@@ -247,7 +247,7 @@ internal sealed class PanelBehavior
             case StripCommand.Close:       _hide(); return true;
             case StripCommand.SelectPrevious: _model.MoveSelection(-1); return true;
             case StripCommand.SelectNext:     _model.MoveSelection(1); return true;
-            case StripCommand.Paste:
+            case StripCommand.PasteSelected:
                 if (_model.ItemForReturn() is { } rp) _actions.Paste(rp); else Beep();
                 return true;
             case StripCommand.PasteNumber:
@@ -377,7 +377,7 @@ internal sealed class PanelBehavior
         if (!_kind.ClickPastes || card is null || !ReferenceEquals(CardFrom(e.OriginalSource), card)) return;
         e.Handled = true;
         if (_pressCopies) _actions.Copy(card.Item);
-        else _ = _actions.Paste(card.Item);
+        else _actions.Paste(card.Item);
     }
 
     private void OnCardMouseMove(object sender, MouseEventArgs e)
@@ -557,10 +557,10 @@ internal sealed class PanelBehavior
         }
         else
         {
-            menu.Items.Add(MenuItem(L10n.S("Paste"), "\uE77F", L10n.S("Enter"), () => _ = _actions.Paste(item)));
+            menu.Items.Add(MenuItem(L10n.S("Paste"), "\uE77F", L10n.S("Enter"), () => _actions.Paste(item)));
             if (item.Kind == ItemKind.Text)
                 menu.Items.Add(MenuItem(L10n.S("Type It Out"), "\uE765", "",
-                    () => _ = _actions.TypeOut(item)));
+                    () => _actions.TypeOut(item)));
             menu.Items.Add(MenuItem(L10n.S("Copy"), "\uE8C8", "Ctrl+C", () => _actions.Copy(item)));
             if (item.Kind == ItemKind.Image)
                 menu.Items.Add(MenuItem(L10n.S("Save…"), "\uE896", "", () => _actions.SaveAs(item)));
@@ -598,9 +598,9 @@ internal sealed class PanelBehavior
             menu.Items.Add(MenuItem(isLocked ? L10n.S("Unlock Position") : L10n.S("Lock in Place"),
                 isLocked ? "\uE785" : "\uE72E", "", () => _app.Engine.SetPinLocked(item.Id, !isLocked)));
 
-            var newest = MenuItem(L10n.S("Order: Newest First"), "\uE8CB", "", () => _app.Engine.SetPinSort(PinSort.Recency));
+            var newest = MenuItem(L10n.S("Order: Newest First"), "\uE8CB", "", () => _app.Engine.SetPinSort(PinSort.Recent));
             // The two order entries act as a checked pair that reflects the current pin sort.
-            newest.IsChecked = prefs.Sort == PinSort.Recency;
+            newest.IsChecked = prefs.Sort == PinSort.Recent;
             menu.Items.Add(newest);
             var mine = MenuItem(L10n.S("Order: My Order"), "\uE8CB", "", () => _app.Engine.SetPinSort(PinSort.Custom));
             mine.IsChecked = prefs.Sort == PinSort.Custom;

@@ -216,13 +216,13 @@ sealed partial class SettingsWindow : FluentWindow
             RefreshLayout();
         };
 
-        // Index 1 ("In order") maps to PinSort.Sequential and anything else to NewestFirst.
+        // Index 1 ("In order") maps to PinSort.Custom and anything else to Recent.
         // RefreshHistoryRows writes the index back from the store's PinPrefs under _updating, so
         // that write doesn't call back here.
         PinSortBox.SelectionChanged += (_, _) =>
         {
             if (_updating || PinSortBox.SelectedIndex < 0) return;
-            _app.Engine.SetPinSort(PinSortBox.SelectedIndex == 1 ? PinSort.Sequential : PinSort.NewestFirst);
+            _app.Engine.SetPinSort(PinSortBox.SelectedIndex == 1 ? PinSort.Custom : PinSort.Recent);
         };
 
         // Paints the delete rows once. OnStoreChanged keeps them current after that, until the
@@ -602,7 +602,7 @@ sealed partial class SettingsWindow : FluentWindow
         var code = _app.SyncCode;
         // A rejected status can still come with a code. In that case only the banner and Stop
         // syncing remain, and the devices, QR and other sync buttons are hidden.
-        var rejected = status.Kind == SyncStatusKind.Rejected;
+        var rejected = status.Kind == SyncStatusKind.CodeRejected;
 
         StatusGlyph.Text = Glyphs.ForStatus(status);
         // The status kind picks the glyph colour: success when synced; warning when offline,
@@ -610,7 +610,7 @@ sealed partial class SettingsWindow : FluentWindow
         StatusGlyph.SetResourceReference(System.Windows.Controls.TextBlock.ForegroundProperty, status.Kind switch
         {
             SyncStatusKind.Synced => "Brush.Success",
-            SyncStatusKind.Offline or SyncStatusKind.WaitingToUpload or SyncStatusKind.Rejected => "Brush.Warning",
+            SyncStatusKind.Offline or SyncStatusKind.WaitingToUpload or SyncStatusKind.CodeRejected => "Brush.Warning",
             SyncStatusKind.Idle => "Brush.TextSecondary",
             _ => "Brush.AccentText",
         });
@@ -841,7 +841,7 @@ sealed partial class SettingsWindow : FluentWindow
         // A rejected status counts as synced for the note, so the note can still describe that
         // state, together with whether a keep-history change is pending.
         var note = KeepHistoryText.Note(
-            synced: synced || status.Kind == SyncStatusKind.Rejected,
+            synced: synced || status.Kind == SyncStatusKind.CodeRejected,
             pending: _app.IsKeepHistoryPending,
             status: status.Kind
         );
@@ -1072,7 +1072,7 @@ sealed partial class SettingsWindow : FluentWindow
 
         var previous = _updating;
         _updating = true;
-        PinSortBox.SelectedIndex = _app.Store.PinPrefs.Sort == PinSort.Sequential ? 1 : 0;
+        PinSortBox.SelectedIndex = _app.Store.PinPrefs.Sort == PinSort.Custom ? 1 : 0;
         _updating = previous;
     }
 

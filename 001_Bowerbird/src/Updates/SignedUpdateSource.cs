@@ -66,7 +66,7 @@ internal sealed class SignedUpdateSource : IUpdateSource
                 // The bytes parsed here are the same bytes that were verified, not a second read.
                 return VelopackAssetFeed.FromJson(Encoding.UTF8.GetString(feed));
             }
-            catch (FeedVerificationException e) when (e.Reason == FeedRefusal.TornPublish && attempt == 1)
+            catch (FeedVerificationException e) when (e.Reason == FeedRefusal.FeedMismatch && attempt == 1)
             {
                 Log.Info("update: the feed and its signature don't match yet; reading them again");
                 await Task.Delay(TimeSpan.FromSeconds(3)).ConfigureAwait(false);
