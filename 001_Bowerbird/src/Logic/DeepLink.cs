@@ -98,7 +98,7 @@ public abstract record DeepLink
 
     public sealed record Join(string Code, bool AutoConfirm) : DeepLink;
     public sealed record Settings : DeepLink;
-    public sealed record Invite(string Code) : DeepLink;
+    public sealed record Invite(string? Code) : DeepLink;
     public sealed record Panel(PanelOptions Options) : DeepLink;
     public sealed record Tray(PanelOptions Options) : DeepLink;
     public sealed record Layout(PanelLayout Value) : DeepLink;

@@ -11,7 +11,7 @@ using Bowerbird.Core;
 public static class DevicesText {
     /// <summary>The device row's detail line: platform, the app version it last reported, last seen.
     /// Mirrors Mac's DevicesViewController.detailText.</summary>
-    public static string Detail(string platform, string appVersion, DateTimeOffset lastSeen,
+    public static string Detail(string platform, string? appVersion, DateTimeOffset lastSeen,
                                 bool isThisDevice, DateTimeOffset now) {
         var parts = new List<string> { PlatformName(platform) };
         // Only a null version is left out. An empty string still adds "Bowerbird ".
