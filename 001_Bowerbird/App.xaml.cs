@@ -31,7 +31,6 @@ internal partial class App : Application
         var launch = LaunchOptions.Parse(e.Args, InstalledCopy.LocalAppData);
         var profile = launch.Profile;
         Log.Start(profile.LogPath);
-        DispatcherUnhandledException += (_, x) => Log.Error($"unhandled: {x.Exception}");
         AppDomain.CurrentDomain.UnhandledException += (_, x) => Log.Error($"unhandled: {x.ExceptionObject}");
         TaskScheduler.UnobservedTaskException += (_, x) => Log.Error($"unobserved task: {x.Exception}");
 
@@ -59,7 +58,7 @@ internal partial class App : Application
         }
 
         _controller = new AppController(launch, Dispatcher, _updater);
-        // The controller's model has set the look; until this runs no colour token exists.
+        // The controller's model has set the look; this swaps in the system's mode and the look.
         ThemeManager.Apply();
         _controller.Start();
 

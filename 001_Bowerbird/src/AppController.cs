@@ -758,7 +758,7 @@ internal sealed class AppController : IStripActions, IDisposable
     }
 
     /// <summary>A <c>bowerbird://invite/</c> link: the code is remembered for when a new history is started on this PC.</summary>
-    private void HandleInviteLink(string code)
+    private void HandleInviteLink(string? code)
     {
         // The code is kept as the pending invite before any other check, so it is remembered even
         // when this device already syncs.

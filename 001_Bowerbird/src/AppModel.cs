@@ -148,7 +148,10 @@ internal sealed class AppModel : INotifyPropertyChanged, IDisposable
         {
             Status = status;
             SyncCode = Engine.SyncCode;
-            if (status.Kind == SyncStatusKind.Synced)
+            // Connected: the first Synced after any other settled status, not every pass.
+            var connected = status.Kind == SyncStatusKind.Synced && _settledKind != SyncStatusKind.Synced;
+            if (status.Kind != SyncStatusKind.Syncing) _settledKind = status.Kind;
+            if (connected)
             {
                 // RefreshDelivery is async void, so this handler returns at once while the refresh
                 // continues on its own.
@@ -634,6 +637,9 @@ internal sealed class AppModel : INotifyPropertyChanged, IDisposable
         {
         }
     }
+
+    /// <summary>The last status kind other than Syncing, which tells a new connection from the next pass.</summary>
+    private SyncStatusKind _settledKind;
 
     /// <summary>The running delivery refresh, cancelled when a new one starts.</summary>
     private CancellationTokenSource? _deliveryRefresh;

@@ -32,7 +32,9 @@ public sealed class ApiClient : ISyncApi
     static readonly JsonElement NoBody = JsonDocument.Parse("{}").RootElement;
 
     readonly Uri _base;
-    readonly HttpClient _http = new();
+    /// <summary>Long enough for a whole image on a slow line; a server that stops answering still
+    /// ends as a network failure.</summary>
+    readonly HttpClient _http = new() { Timeout = TimeSpan.FromMinutes(10) };
 
     /// <summary>null means <see cref="DefaultBaseUrl"/>.</summary>
     public ApiClient(Uri? baseUrl)
@@ -69,7 +71,7 @@ public sealed class ApiClient : ISyncApi
 
     public Task<IReadOnlyList<int>> ChunksPresentAsync(GroupCredentials c, string id, CancellationToken ct = default) =>
         JsonAsync<IReadOnlyList<int>>(HttpMethod.Get, c, Item(c, id, "/chunks"), null,
-            o => Elements(o, "present").Select(i => i.TryGetInt32(out var index) ? index : throw new JsonException("Chunk index is not a number.")).ToList(), ct);
+            o => Elements(o, "present").Select(i => i.ValueKind == JsonValueKind.Number && i.TryGetInt32(out var index) ? index : throw new JsonException("Chunk index is not a number.")).ToList(), ct);
 
     /// <summary>sent gets the chunk's length once the server has taken it.</summary>
     public async Task PutChunkAsync(GroupCredentials c, string id, int index, byte[] sealedChunk, Action<long>? sent = null, CancellationToken ct = default)

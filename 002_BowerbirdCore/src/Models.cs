@@ -86,10 +86,10 @@ public enum ItemFilter
     Recent,
 }
 
-/// <summary>A typed read: filter chip + search + size. Immutable, so passing it freely is safe.</summary>
+/// <summary>A typed read: filter tab + search + size. Immutable, so passing it freely is safe.</summary>
 public sealed record ItemQuery
 {
-    /// <summary>Which item kinds are shown.</summary>
+    /// <summary>Which tab's items are shown.</summary>
     public ItemFilter Filter { get; init; } = ItemFilter.All;
     public string? Search { get; init; }
     /// <summary>Max rows.</summary>

@@ -11,11 +11,9 @@ namespace Bowerbird.Core;
 
 public sealed partial class SyncEngine
 {
-    /// <summary>Consecutive failed passes per item id; cleared when the item goes through.</summary>
+    /// <summary>Consecutive failed passes per item id; cleared when the item goes through. Only
+    /// push passes touch it, and they run one at a time under _opLock.</summary>
     readonly Dictionary<string, int> _itemFailures = [];
-
-    /// <summary>Whether a keep-history choice made here still waits to reach the server.</summary>
-    public bool IsKeepHistoryPending => SyncCode is { } code && Store.PendingKeepHistory(code.GroupId) is not null;
 
     /// <summary>
     /// Batched deletes first, then every pending operation oldest first (file creates belong to
@@ -37,7 +35,7 @@ public sealed partial class SyncEngine
             try
             {
                 await PushOperationAsync(operation, credentials, sealer, retiredGroupPending).ConfigureAwait(false);
-                lock (_gate) _itemFailures.Remove(operation.Id);
+                _itemFailures.Remove(operation.Id);
             }
             catch (ApiException e) when (e.Kind is ApiErrorKind.Quota or ApiErrorKind.FileTooLargeForPlan)
             {
@@ -46,13 +44,12 @@ public sealed partial class SyncEngine
             }
             catch (Exception e) when (!IsPassFailure(e))
             {
-                int failures;
-                lock (_gate) failures = _itemFailures[operation.Id] = _itemFailures.GetValueOrDefault(operation.Id) + 1;
+                var failures = _itemFailures[operation.Id] = _itemFailures.GetValueOrDefault(operation.Id) + 1;
                 CoreLog.Error($"{operation.Action} of {operation.Id} failed ({failures}): {e.Message}");
                 if (failures >= MaxConsecutiveItemFailures)
                 {
                     Store.AbandonOperation(operation);
-                    lock (_gate) _itemFailures.Remove(operation.Id);
+                    _itemFailures.Remove(operation.Id);
                 }
                 else if (e is ApiException api) outcome.DeferredError = api;
             }
@@ -92,8 +89,13 @@ public sealed partial class SyncEngine
     /// <summary>Seals and sends the chunks the server lacks, then commits the item.</summary>
     async Task<UploadOutcome> UploadFileAsync(string id, SyncCode code, CancellationToken ct)
     {
-        if (Store.Item(id)?.File is not { } file || Store.LocalFilePath(id) is not { } path || Store.MetaJson(id) is not { } meta)
+        if (Store.Item(id)?.File is not { } file || Store.MetaJson(id) is not { } meta) return UploadOutcome.Skipped;
+        // Without its bytes the file can't be sent: it stays on this device only.
+        if (Store.LocalFilePath(id) is not { } path)
+        {
+            Store.MarkLocalOnly(id);
             return UploadOutcome.Skipped;
+        }
         var credentials = Credentials(code);
         var sealer = new Sealer(code);
         using var cts = CancellationTokenSource.CreateLinkedTokenSource(ct);
@@ -113,10 +115,7 @@ public sealed partial class SyncEngine
                     stream.Position = (long)index * file.ChunkSize;
                     await stream.ReadExactlyAsync(buffer.AsMemory(0, length), cts.Token).ConfigureAwait(false);
                     var sealedChunk = sealer.SealChunk(buffer.AsSpan(0, length), id, index, file.Chunks);
-                    var before = done;
-                    await _api.PutChunkAsync(credentials, id, index, sealedChunk,
-                        sent => Report(new TransferProgress(id, TransferDirection.Upload, TransferPhase.Transferring,
-                            before + Math.Min(sent, length), file.Bytes)), cts.Token).ConfigureAwait(false);
+                    await _api.PutChunkAsync(credentials, id, index, sealedChunk, ct: cts.Token).ConfigureAwait(false);
                 }
                 done += length;
                 Report(new TransferProgress(id, TransferDirection.Upload, TransferPhase.Transferring, done, file.Bytes));
@@ -132,6 +131,13 @@ public sealed partial class SyncEngine
         // Stopped by CancelTransfer (the item was deleted): nothing more to send for it.
         catch (OperationCanceledException) when (!ct.IsCancellationRequested) { return UploadOutcome.Skipped; }
         catch (ApiException e) when (e.Kind == ApiErrorKind.Unauthorized) { return UploadOutcome.Unauthorized; }
+        catch (IOException e)
+        {
+            // The local copy is gone or shorter than recorded.
+            CoreLog.Error($"file {id} unreadable, it stays on this device: {e.Message}");
+            Store.MarkLocalOnly(id);
+            return UploadOutcome.Skipped;
+        }
         catch (ApiException e) when (e.Kind == ApiErrorKind.DeviceRemoved)
         {
             HandleDeviceRemoved(e.Erase);

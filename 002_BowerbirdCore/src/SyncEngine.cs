@@ -1506,6 +1506,9 @@ public sealed partial class SyncEngine : IDisposable
         }
     }
 
+    /// <summary>Whether a keep-history choice made here still waits to reach the server.</summary>
+    public bool IsKeepHistoryPending => SyncCode is { } code && Store.PendingKeepHistory(code.GroupId) is not null;
+
     /// <summary>The group's usage figures, if a sync has reported them yet.</summary>
     public GroupUsage? Usage => SyncCode is { } code ? Store.KnownUsage(code.GroupId) : null;
 

@@ -9,14 +9,14 @@ namespace Bowerbird.Core;
 /// <summary>Spots a one-time login code (2FA) in copied text.</summary>
 public static class OneTimeCode
 {
-    static readonly Regex Bare = new(@"^\d{3,4}[ -]?\d{3,4}$|^\d{4,8}$");
-    static readonly Regex InMessage = new(@"(?<![\d.,])\d{4,8}(?![\d.,])");
+    static readonly Regex Bare = new(@"^\d{6,8}$|^\d{3}[ -]\d{3}$|^\d{4}[ -]\d{4}$");
+    static readonly Regex InMessage = new(@"(?<!\d|\d[.,])\d{4,8}(?!\d|[.,]\d)");
     static readonly Regex Keyword = new(@"\b(code|codes|otp|passcode|pin|verification|verify|login|sign[- ]?in|2fa|one[- ]time)\b",
         RegexOptions.IgnoreCase);
 
     /// <summary>
-    /// The code when the text is one (4–8 digits, maybe split in two by a space or dash), or a
-    /// short message that names a code and carries one; otherwise null.
+    /// The code when the text is one (6–8 digits, or two groups of 3 or of 4 split by a space or
+    /// dash), or a short message that names a code and carries one of 4–8 digits; otherwise null.
     /// </summary>
     public static string? Find(string text)
     {
@@ -31,7 +31,7 @@ public static class OneTimeCode
 /// <summary>Removes tracking parameters from the links in a text.</summary>
 public static class LinkCleaner
 {
-    static readonly Regex Link = new(@"https?://[^\s<>""']+", RegexOptions.IgnoreCase);
+    static readonly Regex Link = new(@"https?://[^\s<>""']*[^\s<>""'.,;:!?)]", RegexOptions.IgnoreCase);
     static readonly HashSet<string> Tracking = new(StringComparer.OrdinalIgnoreCase)
     {
         "fbclid", "gclid", "dclid", "gbraid", "wbraid", "msclkid", "yclid", "twclid", "ttclid", "igshid",

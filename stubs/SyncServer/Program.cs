@@ -50,7 +50,7 @@ public static class StandInServer
 }
 
 /// <summary>One stored item, as the changes feed sends it. A tombstone has Deleted set and no meta.</summary>
-sealed class Record
+sealed record Record
 {
     public required string Id { get; set; }
     public long Seq { get; set; }
@@ -125,7 +125,7 @@ sealed class Routes(string? dataDir)
     {
         app.MapGet("/v1/health", () => Results.Ok());
 
-        app.MapPost("/v1/groups/{g}", (HttpContext ctx, string g, CreateBody body) => Write(() =>
+        app.MapPost("/v1/groups/{g}", (HttpContext ctx, string g, CreateBody body) => Write(true, () =>
         {
             if (Bearer(ctx) is not { } token) return Error(401, "unauthorized");
             if (_groups.ContainsKey(g)) return Error(409, "exists");
@@ -183,11 +183,15 @@ sealed class Routes(string? dataDir)
         {
             if (group.Records.GetValueOrDefault(id) is not { } record) return Error(404, "not_found");
             if (record.Deleted) return Error(410, "gone");
-            if (body.Pinned is { } pinned) record.Pinned = pinned;
-            if (body.Touch) record.SortAt = Now();
-            record.Seq = ++group.Head;
+            // A new record, so a reply still being written for the old one never sees it change.
+            var patched = group.Records[id] = record with
+            {
+                Pinned = body.Pinned ?? record.Pinned,
+                SortAt = body.Touch ? Now() : record.SortAt,
+                Seq = ++group.Head,
+            };
             Changed(group);
-            return Results.Json(record);
+            return Results.Json(patched);
         }));
 
         app.MapDelete("/v1/groups/{g}/items/{id}", (HttpContext ctx, string g, string id) => Guarded(ctx, g, (group, _) =>
@@ -251,7 +255,6 @@ sealed class Routes(string? dataDir)
         app.MapPut("/v1/groups/{g}/settings", (HttpContext ctx, string g, SettingsBody body) => Guarded(ctx, g, (group, _) =>
         {
             if (body.Retention is not { } retention || !Retentions.Contains(retention)) return Error(400, "bad_retention");
-            if (retention != "auto" && int.Parse(retention[..^1]) > MaxRetentionDays) return Error(403, "plan_required");
             group.Retention = retention;
             Notify(group, """{"type":"settings"}""");
             return Settings(group);
@@ -355,7 +358,7 @@ sealed class Routes(string? dataDir)
     /// or a wrong token is 401, a removed device 403 device_removed with its erase flag. A request
     /// with a device id touches that device's lastSeen; one without is always let through.
     /// </summary>
-    IResult Guarded(HttpContext ctx, string g, Func<Group, string?, IResult> route) => Write(() =>
+    IResult Guarded(HttpContext ctx, string g, Func<Group, string?, IResult> route) => Write(!HttpMethods.IsGet(ctx.Request.Method), () =>
     {
         if (!_groups.TryGetValue(g, out var group) || Bearer(ctx) is not { } token || Hash(token) != group.AuthHash)
             return Error(401, "unauthorized");
@@ -366,13 +369,14 @@ sealed class Routes(string? dataDir)
         return route(group, device);
     });
 
-    /// <summary>Runs under the lock and, with a data folder, saves the state afterwards.</summary>
-    IResult Write(Func<IResult> route)
+    /// <summary>Runs under the lock and, with a data folder, saves the state afterwards when the
+    /// route changes it.</summary>
+    IResult Write(bool save, Func<IResult> route)
     {
         lock (_groups)
         {
             var result = route();
-            if (dataDir is not null) File.WriteAllBytes(Path.Combine(dataDir, "state.json"), JsonSerializer.SerializeToUtf8Bytes(_groups));
+            if (save && dataDir is not null) File.WriteAllBytes(Path.Combine(dataDir, "state.json"), JsonSerializer.SerializeToUtf8Bytes(_groups));
             return result;
         }
     }

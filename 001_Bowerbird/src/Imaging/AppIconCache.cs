@@ -26,7 +26,7 @@ internal sealed class AppIconCache
     /// <summary>Badges extracted on this machine by app id; null where extraction failed, so it
     /// isn't tried again.</summary>
     private readonly ConcurrentDictionary<string, AppBadge?> _extracted = new();
-    private readonly ConcurrentDictionary<string, ImageSource> _icons = new();
+    private readonly ConcurrentDictionary<string, CardIcon> _icons = new();
 
     public AppIconCache(LocalStore store) => _store = store;
 
@@ -61,15 +61,19 @@ internal sealed class AppIconCache
         return (looks.Count > 0 ? looks : null, awaiting);
     }
 
-    /// <summary>The icon of the item's source app for its card, decoded and frozen; null when the
-    /// app id has no badge yet. Found icons are kept; a missing one is looked up again next time,
-    /// as a badge may arrive with a later item.</summary>
-    public ImageSource? Icon(ClipItem item)
+    /// <summary>The icon of the item's source app for its card, decoded and frozen, with the
+    /// badge's colour; null when the app id has no badge yet. Found icons are kept; a missing one is
+    /// looked up again next time, as a badge may arrive with a later item.</summary>
+    public CardIcon? Icon(ClipItem item)
     {
         if (item.AppId is not { } appId) return null;
         if (_icons.TryGetValue(appId, out var icon)) return icon;
         if (Badge(appId) is not { } badge) return null;
-        try { icon = WicImageCodec.Decode(badge.Icon); }
+        try
+        {
+            var rgb = Convert.FromHexString(badge.Color.AsSpan(1));
+            icon = new CardIcon(WicImageCodec.Decode(badge.Icon), new HeaderTint(rgb[0], rgb[1], rgb[2]));
+        }
         catch (Exception e)
         {
             Log.Error($"app icon decode failed: {e.Message}");
@@ -109,3 +113,6 @@ internal sealed class AppIconCache
         }
     }
 }
+
+/// <summary>A card's app icon and the header colour its badge carries.</summary>
+internal sealed record CardIcon(ImageSource Image, HeaderTint Tint);

@@ -52,7 +52,7 @@ public static class ClipboardRules
 
     /// <summary>False when secrets are skipped and the text looks like a password or a key: a
     /// private key block, a well-known access token, or one word of 8 to 64 characters that mixes
-    /// lower and upper case letters, digits and symbols and is no web or mail address.</summary>
+    /// lower and upper case letters, digits and symbols and is no path, web or mail address.</summary>
     public static bool KeepsText(string text, bool skipSecrets)
     {
         if (!skipSecrets) return true;
@@ -65,7 +65,8 @@ public static class ClipboardRules
 
     private static bool LooksLikePassword(string word)
     {
-        if (word.Contains("://") || Regex.IsMatch(word, @"^[^@]+@[^@]+\.[A-Za-z]{2,}$")) return false;
+        // A path or an address, however mixed its characters, is no password.
+        if (word.IndexOfAny(['/', '\\']) >= 0 || Regex.IsMatch(word, @"^[^@]+@[^@]+\.[A-Za-z]{2,}$")) return false;
         return word.Any(char.IsLower) && word.Any(char.IsUpper) && word.Any(char.IsDigit)
             && word.Any(c => !char.IsLetterOrDigit(c));
     }

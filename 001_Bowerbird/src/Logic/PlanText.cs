@@ -17,7 +17,7 @@ public static class PlanText
     {
         var label = GroupPlanValues.Label(limits.Plan);
         return expiry is { } until
-            ? L10n.F("{0} · until {1}", label, until.ToString("d MMMM yyyy", CultureInfo.GetCultureInfo("en-US")))
+            ? L10n.F("{0} · until {1}", label, until.ToString("D", CultureInfo.CurrentCulture))
             : label;
     }
 

@@ -206,6 +206,9 @@ internal sealed class CardViewModel : INotifyPropertyChanged
 
     // ---- changes -------------------------------------------------------------------------
 
+    /// <summary>The name a list item reads out; WPF takes it from here.</summary>
+    public override string ToString() => AutomationName;
+
     /// <summary>Takes a fresh copy of the same item.</summary>
     public void Update(ClipItem item)
     {
@@ -228,10 +231,9 @@ internal sealed class CardViewModel : INotifyPropertyChanged
     private void LoadIcon()
     {
         var icon = _icons.Icon(Item);
-        if (ReferenceEquals(icon, _appIcon) && icon is not null) return;
-        _appIcon = icon;
-        _tint = icon is BitmapSource bitmap ? TintOf(bitmap)
-            : Item.IsRemote ? HeaderTint.Remote : HeaderTint.Neutral;
+        if (icon is not null && ReferenceEquals(icon.Image, _appIcon)) return;
+        _appIcon = icon?.Image;
+        _tint = icon?.Tint ?? (Item.IsRemote ? HeaderTint.Remote : HeaderTint.Neutral);
         _headerBrush = Frozen(Color.FromRgb(_tint.R, _tint.G, _tint.B));
     }
 
@@ -265,16 +267,6 @@ internal sealed class CardViewModel : INotifyPropertyChanged
         var brush = new SolidColorBrush(color);
         brush.Freeze();
         return brush;
-    }
-
-    /// <summary>The header colour picked from the icon's own pixels, which HeaderTint reads as
-    /// premultiplied BGRA.</summary>
-    private static HeaderTint TintOf(BitmapSource icon)
-    {
-        var bgra = new FormatConvertedBitmap(icon, PixelFormats.Pbgra32, null, 0);
-        var pixels = new byte[bgra.PixelWidth * bgra.PixelHeight * 4];
-        bgra.CopyPixels(pixels, bgra.PixelWidth * 4, 0);
-        return HeaderTint.FromIconPixels(pixels, bgra.PixelWidth, bgra.PixelHeight);
     }
 
     private static ImageSource GlyphImage(string glyph)

@@ -109,8 +109,10 @@ internal sealed class SingleInstance : IDisposable
                 }
                 await pipe.WriteAsync(Utf8.GetBytes(reply + "\n"), stop);
                 await pipe.FlushAsync(stop);
-                // Closing the pipe before the sender has read would throw the reply away.
-                pipe.WaitForPipeDrain();
+                // Closing the pipe before the sender has read would throw the reply away. A sender
+                // that has read and closed already breaks the pipe, which is no failure.
+                try { pipe.WaitForPipeDrain(); }
+                catch (IOException) { }
             }
             catch (OperationCanceledException) { break; }
             catch (Exception e)

@@ -16,6 +16,9 @@ internal static class SourceApp
 {
     private const uint PROCESS_QUERY_LIMITED_INFORMATION = 0x1000;
 
+    /// <summary>Display names by executable path, read from the file once per app.</summary>
+    private static readonly System.Collections.Concurrent.ConcurrentDictionary<string, string> Names = new();
+
     /// <summary>The app owning the foreground window; null when there is none, when it belongs to
     /// <paramref name="ownPid"/>, or when its executable can't be read.</summary>
     public static SourceAppInfo? Foreground(uint ownPid)
@@ -25,7 +28,7 @@ internal static class SourceApp
         Native.GetWindowThreadProcessId(hwnd, out var pid);
         if (pid == 0 || pid == ownPid) return null;
         if (ExecutablePath(pid) is not { } path) return null;
-        return new SourceAppInfo(DisplayName(path), path);
+        return new SourceAppInfo(Names.GetOrAdd(path, DisplayName), path);
     }
 
     /// <summary>The limited query right is enough even for an elevated process.</summary>

@@ -129,13 +129,13 @@ public sealed class StoreTests : IDisposable
     [Fact]
     public void OneTimeCodesLeaveAfterTheirWindow()
     {
-        var code = Text("Your verification code is 482913", 1_000_000);
-        Text("a plain note", 1_000_000);
+        var code = Text("Your verification code is 482913.", 1_000_000);
+        Text("2024", 1_000_000);
 
         Assert.Equal(1_000_000 + LocalStore.CodeLifetimeMs, _store.CodeExpiry(_store.Item(code.Id)!));
         Assert.Equal(0, _store.RemoveExpiredCodes(1_000_000 + 60_000));
         Assert.Equal(1, _store.RemoveExpiredCodes(1_000_000 + LocalStore.CodeLifetimeMs));
-        Assert.Equal(["a plain note"], _store.Items().Select(i => i.Text));
+        Assert.Equal(["2024"], _store.Items().Select(i => i.Text));
 
         _store.SetRemovesCodes(false);
         Assert.Null(_store.CodeExpiry(Text("123456")));
@@ -147,6 +147,7 @@ public sealed class StoreTests : IDisposable
         const string link = "see https://shop.example/item?id=7&utm_source=mail&fbclid=xyz#top";
 
         Assert.Equal("see https://shop.example/item?id=7#top", _store.CaptureText(link));
+        Assert.Equal("(https://shop.example/a?x=1).", _store.CaptureText("(https://shop.example/a?x=1&utm_medium=social)."));
         Assert.Null(LinkCleaner.Clean("https://shop.example/item?id=7"));
         _store.SetCleansLinks(false);
         Assert.Equal(link, _store.CaptureText(link));

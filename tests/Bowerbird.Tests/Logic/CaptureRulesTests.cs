@@ -46,6 +46,7 @@ public sealed class CaptureRulesTests
     [InlineData("Meet at 10:30, Room B!")]
     [InlineData("https://Example.com/Path1?x=Y")]
     [InlineData("John.Doe2@Example.com")]
+    [InlineData(@"C:\Users\Alice\Report2024!.docx")]
     [InlineData("password")]
     public void OrdinaryTextIsKept(string text) => Assert.True(ClipboardRules.KeepsText(text, skipSecrets: true));
 
