@@ -2232,6 +2232,7 @@ public sealed class LocalStore : IDisposable
                         meta.App, meta.AppId, sealed_.SearchKey, record.Pinned,
                         meta.File?.Name, meta.File?.Mime, meta.File?.Bytes, meta.File?.ChunkSize, meta.File?.Chunks,
                         record.Id);
+                    SetSearchKey(db, record.Id, sealed_.SearchKey);
                     updated += 1;
                 }
                 else
@@ -2435,7 +2436,8 @@ public sealed class LocalStore : IDisposable
             }
             // Rows that are no longer pendingPatch are left untouched.
             if (SyncStateText.Parse(row.StrN("state")) != SyncState.PendingPatch) return;
-            bool pendingPinned = row.BoolN("pendingPinned") is { };
+            // The pin stays pending only while the wish differs from what the server answered.
+            bool pendingPinned = row.BoolN("pendingPinned") is { } wanted && wanted != record.Pinned;
             // The touch is still pending only if the row's opSeq moved after the patch was sent.
             bool pendingTouch = row.Bool("pendingTouch") && row.Long("opSeq") != sentOpSeq;
             SyncState next = pendingPinned || pendingTouch ? SyncState.PendingPatch : SyncState.Synced;

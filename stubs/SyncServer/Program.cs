@@ -303,6 +303,8 @@ sealed class Routes(string? dataDir)
 
         app.MapGet("/v1/groups/{g}/pro-page", (HttpContext ctx, string g, string? lang) => Guarded(ctx, g, (group, _) =>
             Results.Json(new { url = $"{ctx.Request.Scheme}://{ctx.Request.Host}/pro?lang={Uri.EscapeDataString(lang ?? "")}" })));
+        // The page that address opens: this stand-in sells no plan, so the plan stays free.
+        app.MapGet("/pro", () => Results.Text("This stand-in sync server sells no plan; the plan stays free.", "text/plain"));
 
         app.Map("/v1/groups/{g}/events", EventsAsync);
     }

@@ -194,6 +194,41 @@ public sealed class SyncTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task PinOnASyncedItemSettlesSoClearHistoryReachesTheOtherDevice()
+    {
+        var (a, b) = await PairAsync();
+        Copy(a, "goes");
+        var pin = Copy(a, "stays");
+        await a.SyncNowAsync();
+
+        a.Store.SetPinned(true, pin.Id);
+        await a.SyncNowAsync();
+        Assert.Equal(0, a.Store.PendingCount());
+
+        a.ClearHistory();
+        await a.SyncNowAsync();
+        await b.SyncNowAsync();
+
+        Assert.Equal([pin.Id], b.Store.Items().Select(i => i.Id));
+    }
+
+    [Fact]
+    public async Task PulledUpdateIsFoundByItsNewAppName()
+    {
+        var (a, b) = await PairAsync();
+        var item = Copy(a, "same text");
+        await a.SyncNowAsync();
+        await b.SyncNowAsync();
+        var sealer = new Sealer(a.SyncCode!);
+        var meta = ItemMeta.ForText("same text", item.Hash, "C", "windows", "Renamed App", null, 1000);
+
+        b.Store.Apply([new ServerRecord(item.Id, 1000, 1000, false, false, false, null,
+            Convert.ToBase64String(sealer.Seal(meta.Encode(), item.Id)))], sealer);
+
+        Assert.Equal([item.Id], b.Store.Items(new ItemQuery { Search = "Renamed App" }).Select(i => i.Id));
+    }
+
+    [Fact]
     public async Task KeepHistoryChangeReachesTheOtherDevice()
     {
         var (a, b) = await PairAsync();
