@@ -95,6 +95,7 @@ internal sealed class PanelBehavior
         list.PreviewMouseLeftButtonUp += OnCardMouseUp;
         list.PreviewMouseMove += OnCardMouseMove;
         list.PreviewMouseRightButtonUp += OnCardRightClick;
+        window.AllowDrop = true;
         window.PreviewDragEnter += OnDragOver;
         window.PreviewDragOver += OnDragOver;
         window.PreviewDragLeave += OnDragLeave;

@@ -1,8 +1,9 @@
 /*
  * Keeps one running copy per profile. A named mutex in the session marks the owner, and a named
  * pipe of the same name (plus the session id) carries one-line requests from later launches to
- * it: a request is a UTF-8 line, and the owner answers with one line. The owner serves requests
- * one at a time and runs each on the UI thread; SendTo also reports which process answered.
+ * it: a request is a UTF-8 line, and the owner answers with one line. The owner answers each
+ * sender on its own, so one request still being handled holds up no other, and runs each on the
+ * UI thread; SendTo also reports which process answered.
  */
 using System.Diagnostics;
 using System.IO.Pipes;
@@ -82,37 +83,17 @@ internal sealed class SingleInstance : IDisposable
     {
         while (!stop.IsCancellationRequested)
         {
+            NamedPipeServerStream? pipe = null;
             try
             {
-                // One pipe instance at a time: a second sender waits in its connect until this one
-                // is answered.
-                await using var pipe = new NamedPipeServerStream(_pipeName, PipeDirection.InOut, 1,
+                // A new pipe instance for each sender, answered on its own: a request still being
+                // handled, such as one with a dialog open, doesn't hold up the next.
+                pipe = new NamedPipeServerStream(_pipeName, PipeDirection.InOut,
+                    NamedPipeServerStream.MaxAllowedServerInstances,
                     PipeTransmissionMode.Byte, PipeOptions.Asynchronous | PipeOptions.CurrentUserOnly);
                 await pipe.WaitForConnectionAsync(stop);
-
-                string? request;
-                using (var reading = CancellationTokenSource.CreateLinkedTokenSource(stop))
-                {
-                    reading.CancelAfter(RequestTimeout);
-                    using var reader = new StreamReader(pipe, Utf8, false, 1024, leaveOpen: true);
-                    try { request = await reader.ReadLineAsync(reading.Token); }
-                    catch (OperationCanceledException) when (!stop.IsCancellationRequested) { continue; }
-                }
-                if (request is null) continue;
-
-                string reply;
-                try { reply = await handle(request); }
-                catch (Exception e)
-                {
-                    Log.Error($"instance request failed: {e.Message}");
-                    reply = "error";
-                }
-                await pipe.WriteAsync(Utf8.GetBytes(reply + "\n"), stop);
-                await pipe.FlushAsync(stop);
-                // Closing the pipe before the sender has read would throw the reply away. A sender
-                // that has read and closed already breaks the pipe, which is no failure.
-                try { pipe.WaitForPipeDrain(); }
-                catch (IOException) { }
+                _ = AnswerAsync(pipe, handle, stop);
+                pipe = null;
             }
             catch (OperationCanceledException) { break; }
             catch (Exception e)
@@ -122,7 +103,44 @@ internal sealed class SingleInstance : IDisposable
                 try { await Task.Delay(TimeSpan.FromSeconds(1), stop); }
                 catch (OperationCanceledException) { break; }
             }
+            finally
+            {
+                if (pipe is not null) await pipe.DisposeAsync();
+            }
         }
+    }
+
+    /// <summary>Reads one request line from a connected sender and writes the handler's reply.</summary>
+    private static async Task AnswerAsync(NamedPipeServerStream connected, Func<string, Task<string>> handle, CancellationToken stop)
+    {
+        await using var pipe = connected;
+        try
+        {
+            string? request;
+            using (var reading = CancellationTokenSource.CreateLinkedTokenSource(stop))
+            {
+                reading.CancelAfter(RequestTimeout);
+                using var reader = new StreamReader(pipe, Utf8, false, 1024, leaveOpen: true);
+                request = await reader.ReadLineAsync(reading.Token);
+            }
+            if (request is null) return;
+
+            string reply;
+            try { reply = await handle(request); }
+            catch (Exception e)
+            {
+                Log.Error($"instance request failed: {e.Message}");
+                reply = "error";
+            }
+            await pipe.WriteAsync(Utf8.GetBytes(reply + "\n"), stop);
+            await pipe.FlushAsync(stop);
+            // Closing the pipe before the sender has read would throw the reply away. A sender
+            // that has read and closed already breaks the pipe, which is no failure.
+            try { pipe.WaitForPipeDrain(); }
+            catch (IOException) { }
+        }
+        catch (OperationCanceledException) { }
+        catch (Exception e) { Log.Error($"instance channel: {e.Message}"); }
     }
 
     private static async Task<(string? Reply, uint Pid)> SendAsync(string name, string message, TimeSpan timeout)
