@@ -176,34 +176,21 @@ public sealed class SyncTests : IAsyncLifetime
         Assert.Empty(b.Store.Items());
     }
 
-    [Fact]
-    public async Task ClearHistorySparesPinsOnBothDevices()
+    [Theory]
+    [InlineData(false)]
+    // A pin on an item already on the server goes out as a patch, which must settle too, or the
+    // clear waits for it forever.
+    [InlineData(true)]
+    public async Task ClearHistorySparesPinsOnBothDevices(bool pinAfterUpload)
     {
         var (a, b) = await PairAsync();
         Copy(a, "goes");
         var pin = Copy(a, "stays");
-        a.Store.SetPinned(true, pin.Id);
-        await a.SyncNowAsync();
-        await b.SyncNowAsync();
-
-        a.ClearHistory();
-        await a.SyncNowAsync();
-        await b.SyncNowAsync();
-
-        Assert.Equal([pin.Id], b.Store.Items().Select(i => i.Id));
-    }
-
-    [Fact]
-    public async Task PinOnASyncedItemSettlesSoClearHistoryReachesTheOtherDevice()
-    {
-        var (a, b) = await PairAsync();
-        Copy(a, "goes");
-        var pin = Copy(a, "stays");
-        await a.SyncNowAsync();
-
+        if (pinAfterUpload) await a.SyncNowAsync();
         a.Store.SetPinned(true, pin.Id);
         await a.SyncNowAsync();
         Assert.Equal(0, a.Store.PendingCount());
+        await b.SyncNowAsync();
 
         a.ClearHistory();
         await a.SyncNowAsync();
