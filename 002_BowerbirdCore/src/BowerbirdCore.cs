@@ -108,7 +108,7 @@ public sealed class ApiException : Exception
                 ApiErrorKind.TooLarge => L10n.S("Item is too large to sync."),
                 ApiErrorKind.Quota => PlanMessages.StorageFull(Plan, QuotaBytes),
                 ApiErrorKind.FileTooLargeForPlan => MaxFileBytes is long maxFileBytes ? PlanMessages.FileTooLarge(Plan, maxFileBytes) : L10n.S("Item is too large to sync."),
-                ApiErrorKind.PlanRequired => "Keeping history this long needs Pro.",
+                ApiErrorKind.PlanRequired => L10n.S(PlanMessages.PlanRequired),
                 ApiErrorKind.ServerFull => L10n.S("Server storage is full — try later."),
                 ApiErrorKind.ChunksMissing => L10n.S("File upload incomplete."),
                 ApiErrorKind.NotFound => L10n.S("Not found."),

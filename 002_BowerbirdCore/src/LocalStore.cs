@@ -2218,8 +2218,8 @@ public sealed class LocalStore : IDisposable
                         continue;
                     }
                     // The server's pin applies only when no local pin change is waiting. COALESCE
-                    // keeps the file columns when the metadata has no file part. The state guard
-                    // confines the update to synced rows.
+                    // keeps the file columns when the metadata has no file part; the file name is
+                    // sanitized as on insert. The state guard confines the update to synced rows.
                     db.Execute(
                         "UPDATE item SET seq = ?, hasBlob = ?, blobSize = ?, meta = ?, app = ?, appId = ?, searchKey = ?,\n"
                             + "  pinned = CASE WHEN pendingPinned IS NULL THEN ? ELSE pinned END,\n"
@@ -2230,7 +2230,8 @@ public sealed class LocalStore : IDisposable
                         record.Seq, record.HasBlob, record.BlobSize,
                         sealed_.StoredJson,
                         meta.App, meta.AppId, sealed_.SearchKey, record.Pinned,
-                        meta.File?.Name, meta.File?.Mime, meta.File?.Bytes, meta.File?.ChunkSize, meta.File?.Chunks,
+                        meta.File is { } file ? FileNames.Sanitize(file.Name) : null,
+                        meta.File?.Mime, meta.File?.Bytes, meta.File?.ChunkSize, meta.File?.Chunks,
                         record.Id);
                     SetSearchKey(db, record.Id, sealed_.SearchKey);
                     updated += 1;

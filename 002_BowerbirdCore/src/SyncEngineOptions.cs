@@ -45,9 +45,9 @@ public sealed record SyncEngineOptions()
 
     /// <summary>
     /// Auto-download size threshold (bytes): sighting files whose <c>size</c> is at or under this limit are auto-downloaded during sync.
-    /// Files above it remain available on demand.
+    /// Files above it remain available on demand. Defaults to 25 MiB; zero or less turns automatic downloads off.
     /// </summary>
-    public long AutoDownloadFileBytes { get; init; }
+    public long AutoDownloadFileBytes { get; init; } = 26_214_400;
 
     /// <summary>
     /// Cache limit (bytes): cap on the retained file set.

@@ -127,6 +127,21 @@ public sealed class SyncTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task SmallFileDownloadsByItselfOnARunningDevice()
+    {
+        var (a, b) = await PairAsync();
+        var path = Path.Combine(_dir.Path, "small.txt");
+        File.WriteAllText(path, "small file");
+
+        var item = await a.SendFileAsync(path);
+        await a.UploadPendingFilesAsync();
+        b.Start();
+        await b.SyncNowAsync();
+
+        await Eventually(() => b.Store.Item(item.Id)?.FilePath is { } local && File.ReadAllText(local) == "small file");
+    }
+
+    [Fact]
     public async Task PinOnOneDeviceShowsPinnedOnTheOther()
     {
         var (a, b) = await PairAsync();
@@ -213,6 +228,23 @@ public sealed class SyncTests : IAsyncLifetime
             Convert.ToBase64String(sealer.Seal(meta.Encode(), item.Id)))], sealer);
 
         Assert.Equal([item.Id], b.Store.Items(new ItemQuery { Search = "Renamed App" }).Select(i => i.Id));
+    }
+
+    [Fact]
+    public void PulledFileUpdateKeepsASafeFileName()
+    {
+        var store = Device("B").Store;
+        var sealer = new Sealer(RandomNumberGenerator.GetBytes(32));
+        var meta = ItemMeta.ForFile(new ItemFileInfo("Q3: notes.txt", "text/plain", 10, 4 * 1024 * 1024, 1, null),
+            "file-hash", "Mac", "macos", null, null, 1000);
+        ServerRecord Record(long seq, bool pinned) => new("f1", seq, 1000, pinned, false, false, null,
+            Convert.ToBase64String(sealer.Seal(meta.Encode(), "f1")), 1);
+
+        // The first record inserts the row; the second (a pin from that device) updates it.
+        store.Apply([Record(1, false)], sealer);
+        store.Apply([Record(2, true)], sealer);
+
+        Assert.Equal("Q3_ notes.txt", store.Item("f1")!.File!.Name);
     }
 
     [Fact]
