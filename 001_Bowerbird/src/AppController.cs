@@ -882,8 +882,18 @@ internal sealed class AppController : IStripActions, IDisposable
         // writing, and the reverse.
         if (item.Kind != ItemKind.Text || _useInFlight) return;
 
-        // The complete value: a truncated item holds only the preview.
-        var text = _app.Store.Item(item.Id)?.Text ?? item.Text ?? "";
+        // The complete value, never the preview a truncated item holds. A store read that throws
+        // counts as no full item.
+        ClipItem? full = null;
+        try { full = _app.Store.Item(item.Id); }
+        catch (Exception e) { Log.Error("reading the full text failed: " + e.Message); }
+        if (PasteText.Resolve(item, full) is not { } text)
+        {
+            SystemSounds.Beep.Play();
+            _toast.Show(L10n.S("The full text isn't available — nothing was pasted"),
+                Glyphs.Warning, TimeSpan.FromSeconds(3), AboveStrip());
+            return;
+        }
         var steps = Bowerbird.Core.TypeOut.Steps(text);
         // Null from Steps means the text is too long; the toast names 2000 characters as the
         // limit.
@@ -1354,6 +1364,13 @@ internal sealed class AppController : IStripActions, IDisposable
                 await Paster.PasteInto(target);
             else
                 _toast.Show(L10n.S("Copied"), Glyphs.Check, TimeSpan.FromSeconds(1.5));
+        }
+        catch (Exception e)
+        {
+            // An async void must not let a failed read or paste end the app.
+            Log.Error($"paste/copy failed: {e}");
+            SystemSounds.Beep.Play();
+            _toast.Show(L10n.S("This item couldn't be copied"), Glyphs.Warning, TimeSpan.FromSeconds(2.5), AboveStrip());
         }
         finally
         {

@@ -257,9 +257,9 @@ public sealed class StripModel : INotifyPropertyChanged, IDisposable
     // PageSize 3 the value is 0, raised to 1.
     int lead = Math.Max(1, Math.Min(40, PageSize / 5));
     if (!_hasMore || index < _items.Count - lead) return;
-    // The limit grows from the rows actually queried, e.g. 500 to 1000, and the whole list is
-    // re-queried up to it.
-    _limit = _queried.Count + PageSize;
+    // The limit grows by a page, e.g. 500 to 1000, and the whole list is re-queried up to it.
+    // The shown rows can be fewer than the limit: the lead path drops pinned rows from it.
+    _limit += PageSize;
     HasMore = false;                   // held until the page lands; re-arms on load
     RequeryInBackground();
   }

@@ -97,7 +97,7 @@ public static class UpdateText
         // a ready version falls through to the default text.
         return (state.LastOutcome, state.ReadyVersion) switch
         {
-            (UpdateOutcome.UpToDate, _) => L10n.F("Up to date · checked {0}", rel),
+            (UpdateOutcome.UpToDate, null) => L10n.F("Up to date · checked {0}", rel),
             (UpdateOutcome.Found, { } v) => L10n.F("Version {0} downloaded · checked {1}", v, rel),
             (UpdateOutcome.Failed, _) => L10n.F("Couldn't check for updates ({0}) · {1}", state.LastError ?? "unknown error", rel),
             (_, { } ready) => L10n.F("Version {0} downloaded", ready),

@@ -217,8 +217,8 @@ internal sealed class JoinDialog : FluentWindow
 
         var form = new JoinForm(prefill, autoSubmit, join, showCancel: true);
         // Setting DialogResult on a window shown with ShowDialog closes it and makes ShowDialog
-        // return that value.
-        form.Joined += () => DialogResult = true;
+        // return that value. A dialog the user already closed takes none.
+        form.Joined += () => { if (IsVisible) DialogResult = true; };
         form.Cancelled += () => DialogResult = false;
 
         var panel = new StackPanel { Margin = new(26, 22, 26, 24) };

@@ -117,8 +117,9 @@ internal sealed class TrayIcon : IDisposable
             string path = Path.Combine(Path.GetTempPath(), "Bowerbird");
             Directory.CreateDirectory(path);
             path = Path.Combine(path, name);
+            using (var stream = res.Stream)
             using (var file = File.Create(path))
-                res.Stream.CopyTo(file);
+                stream.CopyTo(file);
 
             _icon = Native.LoadImage(IntPtr.Zero, path, 1 /*IMAGE_ICON*/, px, px,
                 0x10 /*LR_LOADFROMFILE*/);

@@ -96,6 +96,20 @@ public sealed class StripTests : IDisposable
     }
 
     [Fact]
+    public void PagingPastPinnedRowsAddsAFullPage()
+    {
+        foreach (var n in Enumerable.Range(1, 6)) Text($"regular {n}", n * 1000);
+        foreach (var n in Enumerable.Range(7, 4)) _store.SetPinned(true, Text($"pinned {n}", n * 1000).Id);
+        using var model = new StripModel(_store, work => work(), pageSize: 4, pinnedFirst: 1);
+        // The first page of the regular list held only pinned rows, so just the lead shows.
+        Assert.Single(model.Items);
+
+        model.CardAppeared(0);
+
+        Assert.Equal(5, model.Items.Count);
+    }
+
+    [Fact]
     public void SelectionMovesOnWhenItsItemIsDeleted()
     {
         var oldest = Text("one", 1000);
