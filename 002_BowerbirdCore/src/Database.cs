@@ -87,7 +87,7 @@ namespace Bowerbird.Core
                 var argument = index < args.Length ? args[index] : null;
                 // A bool becomes 1L or 0L and a null becomes DBNull, so SQLite receives an integer
                 // or NULL.
-                command.Parameters.AddWithValue(name, argument is bool b ? (b ? 1L : 0L) : (argument ?? (object)DBNull.Value));
+                command.Parameters.AddWithValue(name, argument is bool b ? (b ? 1L : 0L) : (argument ?? DBNull.Value));
                 index++;
             }
             // Catches too few and too many arguments alike: 3 placeholders with 2 arguments

@@ -2373,11 +2373,10 @@ public sealed class LocalStore : IDisposable
             // the server's seq is inserted so the deletion still reaches the server.
             if (row is null)
             {
-                long opSeq = NextOpSeq(db);
                 db.Execute(
                     "INSERT INTO item (id, kind, copiedAt, hash, sortAt, seq, state, opSeq, searchKey)\n"
                         + "VALUES (?, 'text', 0, ?, 0, ?, 'pendingDelete', ?, '')",
-                    id, "deleted:" + id, record.Seq, opSeq);
+                    id, "deleted:" + id, record.Seq, NextOpSeq(db));
                 return;
             }
             if (SyncStateText.Parse(row.StrN("state")) == SyncState.PendingCreate)

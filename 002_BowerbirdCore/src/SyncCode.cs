@@ -150,9 +150,8 @@ public sealed class SyncCode : IEquatable<SyncCode>
     public override string ToString()
     {
         const string prefix = "SyncCode(••••-…-";
-        var formatted = Formatted;
         // Shows only the last group of four and hides the first twenty characters.
-        return prefix + formatted[^4..] + ")";
+        return prefix + Formatted[^4..] + ")";
     }
 
     /// <summary>
