@@ -106,7 +106,7 @@ internal static class Schema
 		// Only the first 4096 characters of a key are indexed; the full key stays in item_search.
 		db.Execute($"""
 			CREATE TRIGGER IF NOT EXISTS item_search_added AFTER INSERT ON item_search BEGIN
-			  INSERT INTO item_search_fts (rowid, key) VALUES (new.n, substr(new.key, 1, {4096}));
+			  INSERT INTO item_search_fts (rowid, key) VALUES (new.n, substr(new.key, 1, {LocalStore.IndexedSearchLength}));
 			END
 			""");
 		db.Execute("""
@@ -119,7 +119,7 @@ internal static class Schema
 		db.Execute($"""
 			CREATE TRIGGER IF NOT EXISTS item_search_changed AFTER UPDATE ON item_search BEGIN
 			  DELETE FROM item_search_fts WHERE rowid = old.n;
-			  INSERT INTO item_search_fts (rowid, key) VALUES (new.n, substr(new.key, 1, {4096}));
+			  INSERT INTO item_search_fts (rowid, key) VALUES (new.n, substr(new.key, 1, {LocalStore.IndexedSearchLength}));
 			END
 			""");
 		// A deleted item takes its search row with it.
