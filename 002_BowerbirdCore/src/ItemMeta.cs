@@ -59,7 +59,7 @@ public sealed record ItemMeta
     public string? AppColor { get; init; }
 
     /// <summary>The look of the source app on other OSes.
-    /// The key is an OS name, and the value is an icon and a color.
+    /// The key is an app id, and the value is an icon and a color.
     /// <c>null</c> when there is none.</summary>
     public IReadOnlyDictionary<string, AppLook>? AppLooks { get; init; }
     /// <summary>
@@ -185,16 +185,16 @@ public sealed record ItemMeta
             // A new dictionary is built on every access, so changes to the result never reach the
             // record.
             var badges = new Dictionary<string, AppBadge>();
-            foreach (var (os, look) in AppLooks ?? new Dictionary<string, AppLook>())
+            foreach (var (appId, look) in AppLooks ?? new Dictionary<string, AppLook>())
             {
                 try
                 {
                     // Each entry is decoded on its own. A corrupted Base64 icon, or a null result
-                    // from AppBadge.Create, drops only that OS entry and leaves the others.
+                    // from AppBadge.Create, drops only that entry and leaves the others.
                     var badge = AppBadge.Create(Convert.FromBase64String(look.Icon), look.Color);
                     if (badge is not null)
                     {
-                        badges[os] = badge;
+                        badges[appId] = badge;
                     }
                 }
                 catch (FormatException)                 { /* exclude a corrupted icon */ }
@@ -278,9 +278,9 @@ public sealed record ItemMeta
         {
             w.WriteStartObject("appLooks");
             // Sorting makes the output independent of the source dictionary's enumeration order.
-            foreach (var (os, look) in AppLooks.OrderBy(l => l.Key, StringComparer.Ordinal))
+            foreach (var (appId, look) in AppLooks.OrderBy(l => l.Key, StringComparer.Ordinal))
             {
-                w.WriteStartObject(os);
+                w.WriteStartObject(appId);
                 w.WriteString("color", look.Color);
                 w.WriteString("icon", look.Icon);
                 w.WriteEndObject();

@@ -2188,12 +2188,12 @@ public sealed class LocalStore : IDisposable
             }
 
             // Records that could not be opened are logged and counted in no total.
-            if (!opened.TryGetValue(record.Id, out OpenedRecord? sealed_))
+            if (!opened.TryGetValue(record.Id, out OpenedRecord? openedRecord))
             {
                 CoreLog.Info($"record {record.Id}: could not be decrypted with this sync secret");
                 continue;
             }
-            ItemMeta meta = sealed_.Meta;
+            ItemMeta meta = openedRecord.Meta;
 
             if (existingRow is not null)
             {
@@ -2228,12 +2228,12 @@ public sealed class LocalStore : IDisposable
                             + "  fileChunks = COALESCE(?, fileChunks)\n"
                             + "WHERE id = ? AND state = 'synced'",
                         record.Seq, record.HasBlob, record.BlobSize,
-                        sealed_.StoredJson,
-                        meta.App, meta.AppId, sealed_.SearchKey, record.Pinned,
+                        openedRecord.StoredJson,
+                        meta.App, meta.AppId, openedRecord.SearchKey, record.Pinned,
                         meta.File is { } file ? FileNames.Sanitize(file.Name) : null,
                         meta.File?.Mime, meta.File?.Bytes, meta.File?.ChunkSize, meta.File?.Chunks,
                         record.Id);
-                    SetSearchKey(db, record.Id, sealed_.SearchKey);
+                    SetSearchKey(db, record.Id, openedRecord.SearchKey);
                     updated += 1;
                 }
                 else
@@ -2243,7 +2243,7 @@ public sealed class LocalStore : IDisposable
                 continue;
             }
 
-            byte[]? thumbnail = sealed_.Thumb;
+            byte[]? thumbnail = openedRecord.Thumb;
             // The thumbnail lives in its own column, so the metadata copies used for the row are
             // stripped of it.
             var fileInfo = meta.File is null ? null : meta.File with { Thumb = null };
@@ -2257,10 +2257,10 @@ public sealed class LocalStore : IDisposable
             // ImagesNeedingDownload to fetch it.
             InsertRow(
                 db, record.Id, stripped with { Hash = hash },
-                sealed_.StoredJson,
+                openedRecord.StoredJson,
                 thumbnail, null, record.HasBlob, record.BlobSize,
                 record.Pinned, record.SortAt, record.Seq, SyncState.Synced, 0, isRemote: true,
-                searchKey: sealed_.SearchKey, metaIsStripped: true);
+                searchKey: openedRecord.SearchKey, metaIsStripped: true);
             inserted += 1;
         }
 
@@ -2512,13 +2512,13 @@ public sealed class LocalStore : IDisposable
 
     internal void PrepareForNewGroup()
     {
-        List<string> files = Write(db =>
+        List<string> fileDirs = Write(db =>
         {
             // Tombstones belong to the old group and are dropped first.
             db.Execute("DELETE FROM item WHERE state = 'pendingDelete'");
             // File rows with no local copy are deleted, except localOnly rows and imports still
             // streaming, because there are no bytes to send for them.
-            List<string> files = DropFilesWithoutLocalCopy(
+            List<string> fileDirs = DropFilesWithoutLocalCopy(
                 db, "state != 'localOnly' AND substr(hash, 1, 10) != 'importing:'");
             // Computed after the deletes. For example, with a highest opSeq of 20, three rows get
             // 21, 22 and 23, oldest first.
@@ -2535,9 +2535,9 @@ public sealed class LocalStore : IDisposable
             SetSetting(db, Key.LastSeq, "0");
             SetSetting(db, Key.PendingClear, null);
             SetSetting(db, Key.AheadRecovery, null);
-            return files;
+            return fileDirs;
         });
-        RemoveFileDirs(files);
+        RemoveFileDirs(fileDirs);
         PostChange();
     }
 
@@ -2691,7 +2691,7 @@ public sealed class LocalStore : IDisposable
         // clearing hasBlob, but only if no file arrived meanwhile. Otherwise it sets the next
         // retry time from ImageRetryDelay. For example, a third failure waits one hour.
         long now = nowMs ?? NowMs();
-        int progress = Write(db =>
+        int failures = Write(db =>
         {
             db.Execute("UPDATE item SET blobFailures = blobFailures + 1 WHERE id = ?", id);
             int failures = (int)(db.ScalarLong("SELECT blobFailures FROM item WHERE id = ?", id) ?? 0);
@@ -2703,9 +2703,9 @@ public sealed class LocalStore : IDisposable
             return failures;
         });
         // Logged after the commit, using the failure count that the write read back.
-        CoreLog.Info(progress >= MaxImageDownloadFailures
-            ? $"image {id}: gave up after {progress} failed downloads (thumbnail only)"
-            : $"image {id}: download failed ({progress}), next try in {ImageRetryDelay(progress)}");
+        CoreLog.Info(failures >= MaxImageDownloadFailures
+            ? $"image {id}: gave up after {failures} failed downloads (thumbnail only)"
+            : $"image {id}: download failed ({failures}), next try in {ImageRetryDelay(failures)}");
         PostChange();
     }
 

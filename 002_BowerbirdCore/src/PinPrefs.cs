@@ -95,10 +95,10 @@ public sealed record PinPrefs
             for (var i = 0; i < Order.Count; i++) rank.TryAdd(Order[i], i);
 
             var unranked = newestFirst.Where(x => !rank.ContainsKey(id(x)));
-            var head = newestFirst.Where(x => rank.ContainsKey(id(x))).OrderBy(x => rank[id(x)]);
+            var byRank = newestFirst.Where(x => rank.ContainsKey(id(x))).OrderBy(x => rank[id(x)]);
             // Example: newestFirst [A,B,C,D] with Order [D,B] gives the unranked A,C in input
             // order, followed by D,B by rank, so the result is [A,C,D,B].
-            ranked = unranked.Concat(head).ToList();
+            ranked = unranked.Concat(byRank).ToList();
         }
 
         if (Locked.Count == 0) return ranked;
@@ -107,7 +107,7 @@ public sealed record PinPrefs
         var result = new T[count];
         var placed = new bool[count];
 
-        var movable = new List<(int Slot, int Order, T Item)>();
+        var lockedEntries = new List<(int Slot, int Order, T Item)>();
         var free = new List<T>();
         for (var index = 0; index < count; index++)
         {
@@ -116,7 +116,7 @@ public sealed record PinPrefs
             {
                 // An out-of-range slot is clamped, so slot 9 among 4 items becomes 3 and -2
                 // becomes 0. The arranged index is kept as the tie-breaker.
-                movable.Add((Math.Clamp(slot, 0, count - 1), index, item));
+                lockedEntries.Add((Math.Clamp(slot, 0, count - 1), index, item));
             }
             else
             {
@@ -126,7 +126,7 @@ public sealed record PinPrefs
 
         // Lower slots are placed first, and a tie goes to the item that came earlier in the ranked
         // list.
-        foreach (var entry in movable.OrderBy(e => e.Slot).ThenBy(e => e.Order))
+        foreach (var entry in lockedEntries.OrderBy(e => e.Slot).ThenBy(e => e.Order))
         {
             var target = entry.Slot;
             while (target < count && placed[target]) target++;
@@ -288,7 +288,7 @@ public sealed class SyncedPrefs
 
         var locked = new JsonObject();
         // Locked is written as an object that maps each id to its slot number.
-        foreach (var (doi, slot) in Pins.Locked) locked[doi] = slot;
+        foreach (var (itemId, slot) in Pins.Locked) locked[itemId] = slot;
 
         root["pins"] = new JsonObject
         {
@@ -348,7 +348,7 @@ public sealed class SyncedPrefs
         {
             // The cap is taken over members in document order before validation, so invalid
             // entries still use up part of the MaxLocked allowance.
-            foreach (var (doi, node) in lockedNode.Take(PinPrefs.MaxLocked))
+            foreach (var (itemId, node) in lockedNode.Take(PinPrefs.MaxLocked))
             {
                 if (node is not JsonValue value) continue;
                 if (value.GetValueKind() != System.Text.Json.JsonValueKind.Number) continue;
@@ -356,7 +356,7 @@ public sealed class SyncedPrefs
                 // Only whole numbers from 0 through 99,999 are accepted. For example, 3.0 becomes
                 // 3, while 2.5, -1 and 100000 are skipped.
                 if (asDouble < 0 || asDouble >= 100_000 || asDouble != Math.Floor(asDouble)) continue;
-                locked[doi] = (int)asDouble;
+                locked[itemId] = (int)asDouble;
             }
         }
 

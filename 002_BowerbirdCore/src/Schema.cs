@@ -69,10 +69,10 @@ internal static class Schema
 				ItemMeta meta;
 				try { meta = ItemMeta.Decode(raw); }
 				catch (JsonException) { continue; }
-				foreach (var (uti, otherBadge) in meta.OtherBadges)
-					LocalStore.SaveBadge(db, uti, otherBadge);
-				if (meta.AppId is { } bundleId && meta.Badge is { } badge)
-					LocalStore.SaveBadge(db, bundleId, badge);
+				foreach (var (badgeApp, otherBadge) in meta.OtherBadges)
+					LocalStore.SaveBadge(db, badgeApp, otherBadge);
+				if (meta.AppId is { } appId && meta.Badge is { } badge)
+					LocalStore.SaveBadge(db, appId, badge);
 			}
 		}
 	}

@@ -76,7 +76,7 @@ public sealed class Sealer
     public byte[] OpenChunk(ReadOnlySpan<byte> combined, string itemId, int index, int chunks) =>
         Open(combined, FileChunks.Aad(itemId, index, chunks));
 
-    public byte[] Open(ReadOnlySpan<byte> combined, string itemId)
+    public byte[] Open(ReadOnlySpan<byte> combined, string associatedData)
     {
         // Anything under 28 bytes cannot hold a nonce and tag; an empty plaintext seals to exactly
         // 28.
@@ -94,7 +94,7 @@ public sealed class Sealer
                 combined.Slice(NonceSize, cipherLength),
                 combined[(NonceSize + cipherLength)..],
                 plaintext,
-                Encoding.UTF8.GetBytes(itemId)
+                Encoding.UTF8.GetBytes(associatedData)
             );
         }
         catch (CryptographicException e)

@@ -514,13 +514,13 @@ public sealed partial class SyncEngine : IDisposable
             var devices = list.Devices.Select(r =>
             {
                 DeviceInfo? info = null;
-                var info_ = r.Info;
-                if (info_ is not null)
+                var sealedInfo = r.Info;
+                if (sealedInfo is not null)
                 {
                     // Each device record is sealed with "device:" plus its id as associated data.
                     // A record that doesn't open shows as an unknown device rather than failing
                     // the list.
-                    try { info = DeviceInfo.Decode(sealer.Open(Convert.FromBase64String(info_), $"device:{r.Id}")); }
+                    try { info = DeviceInfo.Decode(sealer.Open(Convert.FromBase64String(sealedInfo), $"device:{r.Id}")); }
                     catch (Exception) { } // Not ours to show.
                 }
                 return new DeviceEntry(
@@ -565,8 +565,8 @@ public sealed partial class SyncEngine : IDisposable
         if (_registeredDevice == key) return;
         try
         {
-            var sealed_ = new Sealer(code).Seal(info.Encode(), associatedData: $"device:{deviceId}");
-            await _api.PutDeviceAsync(credentials, deviceId, Convert.ToBase64String(sealed_)).ConfigureAwait(false);
+            var sealedInfo = new Sealer(code).Seal(info.Encode(), associatedData: $"device:{deviceId}");
+            await _api.PutDeviceAsync(credentials, deviceId, Convert.ToBase64String(sealedInfo)).ConfigureAwait(false);
             // Recorded only after the server accepted it, so a failed registration is retried on
             // the next pass.
             _registeredDevice = key;
@@ -716,11 +716,11 @@ public sealed partial class SyncEngine : IDisposable
                 var (image, thumb) = Thumbnail(codec, destination, item.File?.Mime ?? "application/octet-stream", result.Bytes);
                 // Inserted is false when the content matched an existing card. The returned item
                 // is then that card, and this import's row is gone.
-                var done_ = Store.CompleteFileImport(item.Id, result, image, thumb);
-                CoreLog.Info($"file {done_.Item.Id} ready to send ({result.Bytes} bytes{(done_.Inserted ? "" : ", same as an existing card")})");
+                var imported = Store.CompleteFileImport(item.Id, result, image, thumb);
+                CoreLog.Info($"file {imported.Item.Id} ready to send ({result.Bytes} bytes{(imported.Inserted ? "" : ", same as an existing card")})");
                 // The file loop is woken now rather than at its next poll.
                 WakeFiles();
-                return done_.Item;
+                return imported.Item;
             }
             catch
             {
