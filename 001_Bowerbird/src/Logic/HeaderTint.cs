@@ -61,7 +61,7 @@ public sealed record HeaderTint
         // later gives a weighted average colour.
         var hist = new double[24];
         var sum = new (double R, double G, double B)[24];
-        double neutral = 0, neutralChroma = 0;
+        double neutral = 0, neutralBrightness = 0;
 
         for (var i = 0; i < width * height; i++)
         {
@@ -81,7 +81,7 @@ public sealed record HeaderTint
             if (sat < 0.22 || value < 0.15)              // gray, a white panel, or black
             {
                 neutral++;
-                neutralChroma += value;
+                neutralBrightness += value;
                 continue;
             }
 
@@ -102,7 +102,7 @@ public sealed record HeaderTint
         // gives the lighter one.
         if (hist.Sum() <= 12)                            // a mostly-gray icon
             return neutral == 0 ? Neutral
-                : neutralChroma / neutral < 0.4 ? FromUnit(0.26, 0.27, 0.29)
+                : neutralBrightness / neutral < 0.4 ? FromUnit(0.26, 0.27, 0.29)
                 : FromUnit(0.44, 0.45, 0.47);
 
         // IndexOf takes the first maximum, so ties go to the lowest bucket; the total exceeds 12
@@ -118,12 +118,12 @@ public sealed record HeaderTint
         var hue = Hue(r2, g2, b2, max2, min2);
         var sat2 = max2 == 0 ? 0 : (max2 - min2) / max2;
         var val2 = max2;
-        // On Hue's 0..1 scale, the band named magenta keeps value between 0.86 and 0.98, the band
-        // named red between 0.42 and 0.68, and all other hues between 0.42 and 0.86.
-        var magenta = hue is > 0.085 and < 0.185;
-        var red = hue is >= 0.185 and < 0.52;
-        var low = magenta ? 0.86 : 0.42;
-        var high = magenta ? 0.98 : red ? 0.68 : 0.86;
+        // On Hue's 0..1 scale, the yellow band keeps value between 0.86 and 0.98, the green band
+        // between 0.42 and 0.68, and all other hues between 0.42 and 0.86.
+        var yellow = hue is > 0.085 and < 0.185;
+        var green = hue is >= 0.185 and < 0.52;
+        var low = yellow ? 0.86 : 0.42;
+        var high = yellow ? 0.98 : green ? 0.68 : 0.86;
         var (cr, cg, cb) = FromHsv(hue,
             Math.Clamp(sat2, 0.45, 0.9),
             Math.Clamp(val2, low, high));

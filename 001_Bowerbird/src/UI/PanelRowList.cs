@@ -117,7 +117,7 @@ internal sealed class PanelRowList
         var rows = new List<object>(wanted.Count);
         // Headers are objects, not words: two sections can share a title, so the
         // key is the title plus an occurrence counter and the show-all flag.
-        var prefixes = new Dictionary<string, int>();
+        var occurrences = new Dictionary<string, int>();
         foreach (var row in wanted)
         {
             switch (row)
@@ -130,8 +130,8 @@ internal sealed class PanelRowList
                 case PanelRow.Header header:
                     // Example: two "Today" headers without show-all get the keys Today#0:False and
                     // Today#1:False.
-                    var occurrence = prefixes.GetValueOrDefault(header.Title);
-                    prefixes[header.Title] = occurrence + 1;
+                    var occurrence = occurrences.GetValueOrDefault(header.Title);
+                    occurrences[header.Title] = occurrence + 1;
                     var key = $"{header.Title}#{occurrence}:{header.ShowAllPinned}";
                     if (!_headers.TryGetValue(key, out var view))
                     {

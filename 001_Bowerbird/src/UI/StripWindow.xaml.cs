@@ -355,10 +355,10 @@ internal sealed partial class StripWindow : Window, IHistoryPanel
         StatusLabel.Text = StatusText.Short(status);
         // Problem states use the warning brush on both glyph and label; Offline keeps the
         // secondary label colour but gives the glyph the success brush.
-        var theme = status.IsProblem ? "Brush.Warning" : "Brush.TextSecondary";
+        var brushKey = status.IsProblem ? "Brush.Warning" : "Brush.TextSecondary";
         StatusGlyph.SetResourceReference(TextBlock.ForegroundProperty,
-            status.Kind == SyncStatusKind.Offline ? "Brush.Success" : theme);
-        StatusLabel.SetResourceReference(TextBlock.ForegroundProperty, theme);
+            status.Kind == SyncStatusKind.Offline ? "Brush.Success" : brushKey);
+        StatusLabel.SetResourceReference(TextBlock.ForegroundProperty, brushKey);
         StatusPill.ToolTip = StatusText.Detail(status);
     }
 

@@ -108,19 +108,19 @@ internal static class ClipboardAccess
             }
 
             // Whether the source allows history is read before any content.
-            uint? excludeHistory = null;
+            uint? canIncludeInHistory = null;
             if (names.Contains(CanIncludeInClipboardHistory))
             {
-                var q = ReadGlobal(Native.GetClipboardData(Format(CanIncludeInClipboardHistory)), 16);
-                // The marker holds a DWORD; a block shorter than 4 bytes leaves excludeHistory
+                var marker = ReadGlobal(Native.GetClipboardData(Format(CanIncludeInClipboardHistory)), 16);
+                // The marker holds a DWORD; a block shorter than 4 bytes leaves canIncludeInHistory
                 // null, the same as having no marker.
-                if (q != null && q.Length >= 4) excludeHistory = BitConverter.ToUInt32(q, 0);
+                if (marker != null && marker.Length >= 4) canIncludeInHistory = BitConverter.ToUInt32(marker, 0);
             }
 
             // Decide sees only which formats and markers exist, so nothing is copied for an update
             // that will be skipped.
             var verdict = ClipboardRules.Decide(new ClipboardSnapshot(
-                hasText, hasPng, hasBitmap, hasFileList, names, excludeHistory));
+                hasText, hasPng, hasBitmap, hasFileList, names, canIncludeInHistory));
             return verdict.Decision switch
             {
                 ClipboardDecision.Text => new ClipboardContents(verdict, ReadText(), null, false),

@@ -164,9 +164,9 @@ internal sealed class ClipboardWatcher : IDisposable
             else if (contents.ImageBytes is { } raw)
             {
                 // A null result from Dib.ToBmpFile drops the capture without a log line.
-                var png = contents.ImageIsDib ? Dib.ToBmpFile(raw) : raw;
-                if (png is null) return;
-                content = CaptureContent.FromImage(png, WicImageCodec.Shared, MaxImageBytes);
+                var image = contents.ImageIsDib ? Dib.ToBmpFile(raw) : raw;
+                if (image is null) return;
+                content = CaptureContent.FromImage(image, WicImageCodec.Shared, MaxImageBytes);
             }
             else return;
         }
