@@ -509,7 +509,7 @@ internal sealed class AppController : IStripActions, IDisposable
             menu.Items.Add(open);
         }
         if (!_app.ShortcutRegistered && !_app.IsRecordingShortcut)
-            menu.Items.Add(Item(_app.Shortcut.TakenMessage + "…", "\uE7BA", OpenSettings));
+            menu.Items.Add(Item(_app.Shortcut.TakenMessage + "…", Glyphs.Warning, OpenSettings));
 
         // Each click flips the paused state; the check mark shows the state at the time the menu
         // was built.
@@ -575,8 +575,7 @@ internal sealed class AppController : IStripActions, IDisposable
                 HandleInviteLink(i.Code);
                 break;
             case DeepLink.Panel p:
-                var panel = Show(ShortcutPanel);
-                ApplyPanelOptions(panel, p.Options);
+                ApplyPanelOptions(Show(ShortcutPanel), p.Options);
                 break;
             case DeepLink.Tray t:
                 // Picks the same window a tray click would, but shows it directly, with no toggle
@@ -895,12 +894,11 @@ internal sealed class AppController : IStripActions, IDisposable
             return;
         }
         var steps = Bowerbird.Core.TypeOut.Steps(text);
-        // Null from Steps means the text is too long; the toast names 2000 characters as the
-        // limit.
+        // Null from Steps means the text is too long; the toast names MaxCharacters as the limit.
         if (steps is null)
         {
             SystemSounds.Beep.Play();
-            _toast.Show(L10n.F("Too long to type out — up to {0} characters", 2000),
+            _toast.Show(L10n.F("Too long to type out — up to {0} characters", Bowerbird.Core.TypeOut.MaxCharacters),
                 Glyphs.Warning, TimeSpan.FromSeconds(3), AboveStrip());
             return;
         }
@@ -1099,7 +1097,7 @@ internal sealed class AppController : IStripActions, IDisposable
         // drop.
         var plan = DropPlan.For(items, 2_147_483_648L, _app.Engine.Limits);
         if (plan.Refusal is { } refusal)
-            _toast.Show(refusal, "\uE7BA", TimeSpan.FromSeconds(4), AboveStrip());
+            _toast.Show(refusal, Glyphs.Warning, TimeSpan.FromSeconds(4), AboveStrip());
 
         // The dragging app is the foreground window at the time of the drop; resolved once per drop.
         var source = SourceApp.Foreground((uint)Environment.ProcessId);
@@ -1314,8 +1312,7 @@ internal sealed class AppController : IStripActions, IDisposable
     {
         if (_strip is not { IsShown: true })
             return 0;
-        var area = Screens.UnderCursor();
-        return (int)Math.Round(324d * area.Scale);
+        return (int)Math.Round(324d * Screens.UnderCursor().Scale);
     }
 
     /// <summary>

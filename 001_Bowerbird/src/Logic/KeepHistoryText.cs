@@ -19,7 +19,7 @@ public static class KeepHistoryText
     public static string Usage(GroupUsage usage) =>
         L10n.F("Using {0} of {1}",
         FileText.Size(usage.Bytes),
-        FileText.Size(usage.Quota > 0 ? usage.Quota : 21474836480));
+        FileText.Size(usage.Quota > 0 ? usage.Quota : PlanMessages.LegacyQuotaBytes));
 
     /// <summary>A note under the heading, or null when there is nothing to say.</summary>
     public static string? Note(bool synced, bool pending, SyncStatusKind status)

@@ -402,8 +402,7 @@ public sealed class StripModel : INotifyPropertyChanged, IDisposable
   {
     var visible = _hiddenIds.Count == 0 ? _queried : _queried.Where(i => !_hiddenIds.Contains(i.Id)).ToList();
     // Lead rows minus hidden ones: a lead of 3 with one hidden gives 2.
-    int leadBefore = _queriedLead - _queried.Take(_queriedLead).Count(i => _hiddenIds.Contains(i.Id));
-    PinnedLeadCount = leadBefore;
+    PinnedLeadCount = _queriedLead - _queried.Take(_queriedLead).Count(i => _hiddenIds.Contains(i.Id));
 
     Items = visible;
     if (selectFirst)

@@ -164,9 +164,8 @@ internal class InkPanelWindow : Window, IHistoryPanel
         // Once the native handle exists, ORs WS_EX_TOOLWINDOW into the extended style and keeps
         // the other bits; Win32 tool windows stay out of the taskbar and the Alt+Tab list.
         var handle = new System.Windows.Interop.WindowInteropHelper(this).Handle;
-        const int GWL_EXSTYLE = -20, WS_EX_TOOLWINDOW = 0x80;
-        Native.SetWindowLong(handle, GWL_EXSTYLE,
-            Native.GetWindowLong(handle, GWL_EXSTYLE) | WS_EX_TOOLWINDOW);
+        Native.SetWindowLong(handle, Native.GWL_EXSTYLE,
+            Native.GetWindowLong(handle, Native.GWL_EXSTYLE) | Native.WS_EX_TOOLWINDOW);
         WindowEffects.SetDarkMode(this, ThemeManager.IsDark);
         WindowEffects.RoundCorners(this);
     }
@@ -214,14 +213,13 @@ internal class InkPanelWindow : Window, IHistoryPanel
         _parts!.Search.Text = "";
         SyncTabs();
 
-        const uint SWP_NOACTIVATE = 0x10;
         // EnsureHandle creates the native window if it doesn't exist yet, so positioning also
         // works on the very first show.
         var handle = new System.Windows.Interop.WindowInteropHelper(this).EnsureHandle();
         // Places the window topmost at Place's physical-pixel rect without activating it; Show,
         // Activate and SetForegroundWindow handle activation afterwards.
-        Native.SetWindowPos(handle, Native.HWND_TOPMOST, rect.Left, rect.Top, rect.Width, rect.Height, SWP_NOACTIVATE);
-        Native.SetWindowPos(handle, Native.HWND_TOPMOST, rect.Left, rect.Top, rect.Width, rect.Height, SWP_NOACTIVATE);
+        Native.SetWindowPos(handle, Native.HWND_TOPMOST, rect.Left, rect.Top, rect.Width, rect.Height, Native.SWP_NOACTIVATE);
+        Native.SetWindowPos(handle, Native.HWND_TOPMOST, rect.Left, rect.Top, rect.Width, rect.Height, Native.SWP_NOACTIVATE);
         Show();
         Activate();
         Native.SetForegroundWindow(handle);
@@ -307,8 +305,7 @@ internal class InkPanelWindow : Window, IHistoryPanel
             return;
         }
         // If no ScrollViewer is found in the ListBox's visual tree, the rewind is skipped.
-        var scroll = Visuals.FindScrollViewer(_parts!.Rows);
-        scroll?.ScrollToVerticalOffset(0);
+        Visuals.FindScrollViewer(_parts!.Rows)?.ScrollToVerticalOffset(0);
     }
 
     void OnModelChanged(object? sender, System.ComponentModel.PropertyChangedEventArgs e)

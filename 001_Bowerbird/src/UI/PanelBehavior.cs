@@ -554,7 +554,7 @@ internal sealed class PanelBehavior
         {
             menu.Items.Add(MenuItem(L10n.S("Open"), "\uE8E5", L10n.S("Enter"), () => _actions.OpenFile(item)));
             menu.Items.Add(MenuItem(L10n.S("Show in Explorer"), "\uE838", "", () => _actions.RevealFile(item)));
-            menu.Items.Add(MenuItem(L10n.S("Save to Downloads"), "\uE896", "", () => _actions.SaveFileToDownloads(item)));
+            menu.Items.Add(MenuItem(L10n.S("Save to Downloads"), Glyphs.Download, "", () => _actions.SaveFileToDownloads(item)));
         }
         else
         {

@@ -138,7 +138,7 @@ sealed partial class SettingsWindow : FluentWindow
         // re-enables the button.
         GetProButton.Click += (_, _) => _ = OpenProPageAsync();
         RestartToUpdateButton.Click += (_, _) => restartToUpdate();
-        UpdateReadyGlyph.Text = "\uE896";
+        UpdateReadyGlyph.Text = Glyphs.Download;
         UpdateReadyCaption.Text = L10n.S("Restart Bowerbird to finish updating. Otherwise it updates the next time Bowerbird quits.");
 
         // Enter a code, Join another code and Join with a code all open the same empty join dialog
@@ -279,11 +279,11 @@ sealed partial class SettingsWindow : FluentWindow
         // the option when the plan doesn't allow the value.
         foreach (var value in KeepHistoryValues.All)
         {
-            var percentageBadge = new TextBlock { Text = "Pro", FontSize = 11, FontWeight = FontWeights.SemiBold };
-            percentageBadge.SetResourceReference(TextBlock.ForegroundProperty, "Brush.AccentText");
+            var badgeText = new TextBlock { Text = "Pro", FontSize = 11, FontWeight = FontWeights.SemiBold };
+            badgeText.SetResourceReference(TextBlock.ForegroundProperty, "Brush.AccentText");
             var keepHistoryBadge = new Border
             {
-                Child = percentageBadge,
+                Child = badgeText,
                 CornerRadius = new CornerRadius(4),
                 Padding = new Thickness(6, 1, 6, 2),
                 Margin = new Thickness(8, 0, 0, 0),

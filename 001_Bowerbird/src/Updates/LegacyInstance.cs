@@ -53,8 +53,7 @@ internal static class LegacyInstance
             catch (Exception) { return null; }   // it vanished (or won't): nothing evidently to take over
 
             // The copy we ended held the instance: take it over.
-            bool took = instance.TryTakeOver(TimeSpan.FromSeconds(10));
-            return took ? $"replaced the running portable Bowerbird {Logic.AppVersionText.Clean(info.ProductVersion)} ({path}, pid {pid})" : null;
+            return instance.TryTakeOver(TimeSpan.FromSeconds(10)) ? $"replaced the running portable Bowerbird {Logic.AppVersionText.Clean(info.ProductVersion)} ({path}, pid {pid})" : null;
         }
     }
 }

@@ -41,7 +41,7 @@ internal sealed class MessageWindow : IDisposable
         {
             Width = 0, Height = 0, PositionX = -32000, PositionY = -32000,
             // WS_POPUP and WS_EX_TOOLWINDOW: a hidden window with no taskbar button.
-            WindowStyle = unchecked((int)0x80000000), ExtendedWindowStyle = 0x00000080,
+            WindowStyle = unchecked((int)0x80000000), ExtendedWindowStyle = Native.WS_EX_TOOLWINDOW,
         };
         _source = new HwndSource(parameters);
         _source.AddHook(WndProc);
@@ -79,7 +79,7 @@ internal sealed class MessageWindow : IDisposable
             case TrayCallbackMessage:
                 // The low word of lParam is the event, and the low and high words of wParam are
                 // the icon's x and y.
-                TrayMessage?.Invoke((int)Native.LoWord(lParam), (int)Native.LoWord(wParam), (int)Native.HiWord(wParam));
+                TrayMessage?.Invoke(Native.LoWord(lParam), Native.LoWord(wParam), Native.HiWord(wParam));
                 handled = true;
                 break;
             case WM_SETTINGCHANGE:

@@ -19,7 +19,7 @@ internal sealed class TrayIcon : IDisposable
     private const uint NIF_MESSAGE = 0x01, NIF_ICON = 0x02, NIF_TIP = 0x04, NIF_SHOWTIP = 0x80;
     private const uint NIM_ADD = 0, NIM_MODIFY = 1, NIM_DELETE = 2, NIM_SETVERSION = 4;
     private const uint NOTIFYICON_VERSION_4 = 4;
-    private const uint WM_TRAYICON = 0x0400 + 42; // WM_USER + 42
+    private const uint WM_TRAYICON = MessageWindow.TrayCallbackMessage;
     private const int WM_CONTEXTMENU = 0x007B, NIN_SELECT = 0x0400, NIN_KEYSELECT = 0x0401;
 
     private readonly MessageWindow _window;
